@@ -1,5 +1,6 @@
 using System;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 using Travelport.Smartpoint.Common;
 using Travelport.Smartpoint.Helpers.Core;
 

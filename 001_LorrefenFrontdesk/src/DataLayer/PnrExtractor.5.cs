@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 using Newtonsoft.Json.Linq;
 using Travelport.TravelData;
 using Travelport.TravelData.Factory;

@@ -9,6 +9,7 @@ using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 using Travelport.TravelData;
 using Travelport.TravelData.Factory;
 

@@ -7,6 +7,7 @@ using Travelport.Smartpoint.Helpers.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 
 namespace Lorrefen.Frontdesk.DataLayer
 {

@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Travelport.TravelData;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 using Lorrefen.Frontdesk.DataLayer;
 
 namespace Lorrefen.Frontdesk.Sales
@@ -405,7 +406,7 @@ namespace Lorrefen.Frontdesk.Sales
             return outTkts;
         }
 
-        private static string ComposePassengerName(string last, string first, string title)
+        internal static string ComposePassengerName(string last, string first, string title)
         {
             string name = (last ?? "").Trim();
             if (!string.IsNullOrEmpty(first)) name += "/" + first.Trim();
@@ -413,7 +414,7 @@ namespace Lorrefen.Frontdesk.Sales
             return name;
         }
 
-        private static string MapPtc(string enumName)
+        internal static string MapPtc(string enumName)
         {
             if (string.IsNullOrEmpty(enumName)) return "ADT";
             switch (enumName.Trim().ToUpperInvariant())

@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 using Travelport.TravelData;
 using Travelport.TravelData.Factory;
 using Travelport.TravelData.Search;

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 using Newtonsoft.Json.Linq;
 using Travelport.TravelData.Factory;
 

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Xml;
 using System.Xml.XPath;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 using Lorrefen.Frontdesk.DataLayer;
 using Travelport.TravelData;
 using Travelport.TravelData.Factory;
@@ -106,7 +107,7 @@ namespace Lorrefen.Frontdesk.Sales
                 new { Before = wa0, After = wa1, Drift = drift, Ms = sw.ElapsedMilliseconds });
 
             return "Lorrefen QProbe " + mode + ": " + reply
-                + " [" + drift + ", " + sw.ElapsedMilliseconds + "ms] → frontdesk.log";
+                + " [" + drift + ", " + sw.ElapsedMilliseconds + "ms] → travmis.log";
         }
 
         // ── Snapshot ─────────────────────────────────────────────────────────

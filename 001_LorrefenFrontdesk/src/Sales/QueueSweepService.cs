@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using Travelport.TravelData;
 using Travelport.TravelData.Factory;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 
 namespace Lorrefen.Frontdesk.Sales
 {
@@ -528,7 +529,7 @@ namespace Lorrefen.Frontdesk.Sales
                 text = "Lorrefen queue sweep: " + enumerated + "/" + posted + " queue(s) enumerated, "
                     + rows + " row(s) — " + r.Summary + " [" + ms + "ms]";
             }
-            if (capped > 0) text += " · " + capped + " queue(s) hit the page cap (see frontdesk.log)";
+            if (capped > 0) text += " · " + capped + " queue(s) hit the page cap (see travmis.log)";
             return new SweepOutcome { DidRun = true, Text = text };
         }
     }

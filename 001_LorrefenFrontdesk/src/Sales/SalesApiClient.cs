@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Lorrefen.Frontdesk.Common;
+using Lorrefen.TravMis.Common;
 using Newtonsoft.Json.Linq;
 
 namespace Lorrefen.Frontdesk.Sales

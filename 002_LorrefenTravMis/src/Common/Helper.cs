@@ -71,8 +71,9 @@ namespace Lorrefen.TravMis.Common
             return returnBookingFile;
         }
 
-        public static void SendTerminalOutput(String msg, Boolean addSOM = true)
+        public static void SendTerminalOutput(String msg, Boolean addSOM = true, Boolean delay = false)
         {
+            if (delay) { DebugOutput(msg); return; }
             UIHelper.Instance.AddMessageInTerminal(msg, UIHelper.Instance.CurrentTEControl, addSOM);
         }
 
@@ -88,8 +89,15 @@ namespace Lorrefen.TravMis.Common
                 (System.Action)(() => SendTerminalOutput(msg, true)));
         }
 
-        public static void SendTerminalCommand(string command, Boolean showInTE = true)
+        public static void SendTerminalCommand(string command, Boolean showInTE = true, Boolean delay = false)
         {
+            if (delay)
+            {
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(
+                    System.Windows.Threading.DispatcherPriority.Normal,
+                    (System.Action)(() => SendTerminalCommand(command, showInTE)));
+                return;
+            }
             CoreHelper.Instance.SendHostCommand(command, UIHelper.Instance.CurrentTEControl, showInTE);
         }
 

@@ -55,6 +55,7 @@ namespace Lorrefen.TravMis.Common
         /// </summary>
         public string ActivePcc { get { return ResolvePcc(); } }
         public string SpaUrl { get { return Current.SpaUrl; } }
+        public string FrontdeskSpaUrl { get { return SpaUrl; } }
         public string AdminSpaUrl { get { return Current.AdminSpaUrl; } }
         public string ApiKey { get { return Current.ApiKey; } }
         public string Token { get { return Current.Token; } }

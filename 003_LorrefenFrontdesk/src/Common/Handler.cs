@@ -1,6 +1,8 @@
+using Lorrefen.TravMis.Common;
 using Lorrefen.Frontdesk.Bridge;
 using Lorrefen.Frontdesk.Sales;
 using Lorrefen.Frontdesk.Views;
+using Lorrefen.TravMis.Bridge;
 using Travelport.Smartpoint.Common;
 using Travelport.Smartpoint.Helpers.UI;
 using System;
@@ -16,6 +18,8 @@ namespace Lorrefen.Frontdesk.Common
         private readonly Utils utils = new Utils();
         private static ISmartBrowserWindow browserWindow;
         private static BrowserView browserView;
+        private static ISmartBrowserWindow misWindow;
+        private static MisWebView misView;
 
         public Handler()
         {
@@ -111,7 +115,7 @@ namespace Lorrefen.Frontdesk.Common
                 // Run Queue Sweep Now — manual trigger for the background sweep.
                 try
                 {
-                    SweepOutcome outcome = new QueueSweepService().RunPass(userInitiated: true);
+                    SweepOutcome outcome = new QueueSweepService().RunPass(manual: true);
                     Helper.SendTerminalOutput(Environment.NewLine + outcome.Text, delay: true);
                 }
                 catch (Exception ex)
@@ -126,7 +130,7 @@ namespace Lorrefen.Frontdesk.Common
                 // L/D reconcile pass.
                 try
                 {
-                    LdOutcome outcome = new LdReconcileService().RunPass(userInitiated: true);
+                    LdOutcome outcome = new LdReconcileService().RunPass(manual: true);
                     Helper.SendTerminalOutput(Environment.NewLine + outcome.Text, delay: true);
                 }
                 catch (Exception ex)
@@ -154,6 +158,12 @@ namespace Lorrefen.Frontdesk.Common
 
                 e.Handled = true;
             }
+            else if (entry == "#FDMIS" || entry == "#BCRM FDMIS" || entry == "#BCRM.FDMIS")
+            {
+                ShowMisWindow();
+                Helper.SendTerminalOutput(string.Empty, delay: true);
+                e.Handled = true;
+            }
         }
 
         internal void HandleOutputCommand(TerminalEventArgs e)
@@ -166,25 +176,11 @@ namespace Lorrefen.Frontdesk.Common
 
             try
             {
-                if (string.IsNullOrEmpty(utils.AgencyPCC) || string.IsNullOrEmpty(utils.AgentId))
-                {
-                    Helper.SendTerminalOutput(Environment.NewLine + "Lorrefen Frontdesk: Could not read PCC or Agent Sign-On from Smartpoint session. Please ensure you are signed in to a GDS area.", delay: true);
-                    return;
-                }
+                PluginAuth auth = SignIn();
 
-                PluginAuth auth = PluginAuth.Instance;
-
-                if (!auth.EnsureApiKey())
+                if (auth == null)
                 {
                     return;
-                }
-
-                if (!auth.IsAuthenticated)
-                {
-                    if (!auth.Login(utils.AgencyPCC, utils.AgentId))
-                    {
-                        return;
-                    }
                 }
 
                 string spaUrl = auth.FrontdeskSpaUrl;
@@ -240,6 +236,102 @@ namespace Lorrefen.Frontdesk.Common
 
                 browserWindow = null;
             }
+        }
+
+        /// <summary>
+        /// Signs in to Lorrefen for the session's PCC and agent: null when the session
+        /// has none, no key was given or the login failed (the login shows its own message).
+        /// </summary>
+        private PluginAuth SignIn()
+        {
+            if (string.IsNullOrEmpty(utils.AgencyPCC) || string.IsNullOrEmpty(utils.AgentId))
+            {
+                Helper.SendTerminalOutput(Environment.NewLine + "Lorrefen Frontdesk: Could not read PCC or Agent Sign-On from Smartpoint session. Please ensure you are signed in to a GDS area.", delay: true);
+                return null;
+            }
+
+            PluginAuth auth = PluginAuth.Instance;
+
+            if (!auth.EnsureApiKey())
+            {
+                return null;
+            }
+
+            if (!auth.IsAuthenticated)
+            {
+                if (!auth.Login(utils.AgencyPCC, utils.AgentId))
+                {
+                    return null;
+                }
+            }
+
+            return auth;
+        }
+
+        /// <summary>
+        /// Opens the TravMIS page in a browser window, signed in as the Frontdesk window is.
+        /// </summary>
+        private void ShowMisWindow()
+        {
+            utils.GetAgencyInformation();
+
+            try
+            {
+                PluginAuth auth = SignIn();
+
+                if (auth == null)
+                {
+                    return;
+                }
+
+                string misUrl = auth.MisSpaUrl;
+
+                if (string.IsNullOrEmpty(misUrl))
+                {
+                    Helper.SendTerminalOutput(Environment.NewLine + "Lorrefen Frontdesk: Could not determine the TravMIS address. Check server configuration.", delay: true);
+                    return;
+                }
+
+                if (misWindow != null)
+                {
+                    misWindow.Close();
+                }
+
+                Window ownerWindow = UIHelper.Instance.GetOwnerWindow(UIHelper.Instance.CurrentSmartTerminalWindow);
+                misWindow = UIHelper.Instance.CreateNewSmartBrowserWindow("LorrefenTravMisBrowser");
+                misWindow.Title = "Lorrefen TravMIS";
+                misWindow.Width = 980;
+                misWindow.Height = 760;
+                misWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                misWindow.Owner = ownerWindow;
+
+                misView = new MisWebView(misUrl);
+
+                misWindow.Content = misView;
+                misWindow.Closed += OnMisWindowClosed;
+                misWindow.Show();
+            }
+            catch (Exception ex)
+            {
+                Helper.SendTerminalOutput(Environment.NewLine + "Lorrefen Frontdesk: " + ex.Message, delay: true);
+                OnMisWindowClosed(null, EventArgs.Empty);
+            }
+        }
+
+        private void OnMisWindowClosed(object sender, EventArgs e)
+        {
+            if (misWindow != null)
+            {
+                misWindow.Closed -= OnMisWindowClosed;
+            }
+
+            if (misView != null)
+            {
+                misView.CloseBrowser();
+                misView = null;
+            }
+
+            misWindow = null;
         }
 
         private void OnBrowserWindowClosed(object sender, EventArgs e)

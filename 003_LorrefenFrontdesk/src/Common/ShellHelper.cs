@@ -1,3 +1,4 @@
+using Lorrefen.TravMis.Common;
 using System.Windows;
 using Travelport.Smartpoint.Controls;
 using Travelport.Smartpoint.Helpers.Core;
