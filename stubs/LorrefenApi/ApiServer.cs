@@ -344,7 +344,6 @@ namespace Lorrefen.Stubs.LorrefenApi
             data["admin_spa_url"] = Str(org.Account["admin_spa_url"]);
             data["mis_spa_url"] = Str(org.Account["mis_spa_url"]);
             data["sms_spa_url"] = Str(org.Account["sms_spa_url"]);
-            data["frontdesk_spa_url"] = Str(org.Account["frontdesk_spa_url"]);
             JObject perms = new JObject();
             JToken p = org.Account["permissions"];
             perms["can_edit_user_settings"] = Bool(p != null ? p["can_edit_user_settings"] : null, false);

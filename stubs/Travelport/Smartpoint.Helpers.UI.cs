@@ -41,7 +41,7 @@ namespace Travelport.Smartpoint.Helpers.UI
         }
 
         /// <summary>Items placed in the Tools menu.</summary>
-        public List<SmartMenuItem> ToolsMenuItems { get; } = new List<SmartMenuItem>();
+        public List<object> ToolsMenuItems { get; } = new List<object>();
 
         /// <summary>Text printed to the terminal.</summary>
         public List<string> TerminalMessages { get; } = new List<string>();
