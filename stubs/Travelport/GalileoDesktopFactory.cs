@@ -148,7 +148,7 @@ namespace Travelport.TravelData.Factory
             {
                 return NextPage(pending.Count == 0 ? new List<string> { "NOTHING TO SCROLL" } : new List<string>(pending));
             }
-            List<string> reply = AnswerBooking(e) ?? AnswerQueues(e) ?? AnswerReport(e) ?? new List<string> { "INVALID FORMAT" };
+            List<string> reply = AnswerBooking(e) ?? AnswerQueues(e) ?? AnswerReport(e) ?? AnswerSession(e) ?? new List<string> { "INVALID FORMAT" };
             return NextPage(reply);
         }
 
