@@ -71,12 +71,32 @@ namespace Travelport.TravelData
         public ReadOnlyCollection<AirFiledFareQuote> FiledFares { get; set; } = new ReadOnlyCollection<AirFiledFareQuote>(new List<AirFiledFareQuote>());
 
         /// <summary>
-        /// The trip's destination: where the first air segment arrives; null without air segments.
+        /// The journey's destination: the last arrival of a one-way journey; for a journey that
+        /// ends where it began (same airport or city), the turnaround point, where the stay between arriving and leaving
+        /// again is the longest. Null without air segments.
         /// </summary>
         public IataLocation GetIataDestination()
         {
-            var first = AirSegments?.FirstOrDefault();
-            return first?.Destination;
+            List<AirSegment> air = AirSegments.OrderBy(s => s.StartDateTime).ToList();
+            if (air.Count == 0) return null;
+            IataLocation home = air[0].Origin;
+            IataLocation last = air[air.Count - 1].Destination;
+            bool backHome = home != null && last != null && (string.Equals(home.Code, last.Code, StringComparison.OrdinalIgnoreCase)
+                || (!string.IsNullOrEmpty(home.CityName) && string.Equals(home.CityName, last.CityName, StringComparison.OrdinalIgnoreCase)));
+            if (air.Count == 1 || !backHome) return last;
+
+            AirSegment turnaround = air[0];
+            TimeSpan longest = air[1].StartDateTime - air[0].EndDateTime;
+            for (int i = 1; i < air.Count - 1; i++)
+            {
+                TimeSpan stay = air[i + 1].StartDateTime - air[i].EndDateTime;
+                if (stay > longest)
+                {
+                    turnaround = air[i];
+                    longest = stay;
+                }
+            }
+            return turnaround.Destination;
         }
     }
 
