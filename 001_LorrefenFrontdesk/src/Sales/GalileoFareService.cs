@@ -1,9 +1,8 @@
 using System;
-using System.Collections.ObjectModel;
-using Lorrefen.TravMis.Common;
+using System.Linq;
+using Lorrefen.TravMis.Seed;
 using Newtonsoft.Json.Linq;
 using Travelport.TravelData;
-using Travelport.TravelData.Factory;
 
 namespace Lorrefen.Frontdesk.Sales
 {
@@ -14,53 +13,15 @@ namespace Lorrefen.Frontdesk.Sales
     internal static class GalileoFareService
     {
         /// <summary>
-        /// One record per filed fare, with its quote number and its segment numbers. The
-        /// filed fares are re-read with their detail; empty when there are none.
+        /// One record per filed fare, with the fare's segment numbers, read from the filed
+        /// fares as the TravMIS seed reads them; empty when there are none.
         /// </summary>
         public static JArray BuildSyncFares(BookingFile bf)
         {
             JArray records = new JArray();
-            try
+            foreach (JObject fare in FiledFareReader.Read(bf).OfType<JObject>())
             {
-                if (bf == null || bf.FiledFares == null || bf.FiledFares.Count == 0) return records;
-
-                GalileoDesktopFactory factory = Helper.GetDesktopFactory();
-                if (factory == null) return records;
-
-                Collection<int> numbers = new Collection<int>();
-                foreach (AirFiledFareQuote q in bf.FiledFares) numbers.Add(q.Number);
-
-                BookingFile full = factory.RetrieveCurrentBookingFile(numbers);
-                if (full == null || full.FiledFares == null) return records;
-
-                foreach (AirFiledFareQuote q in full.FiledFares)
-                {
-                    if (q.Fares == null) continue;
-                    foreach (AirFiledFare fare in q.Fares)
-                    {
-                        JArray segments = new JArray();
-                        if (fare.SegmentInformation != null)
-                        {
-                            foreach (AirFiledFareSegment s in fare.SegmentInformation)
-                            {
-                                if (s != null && s.SegmentNumber > 0) segments.Add(s.SegmentNumber);
-                            }
-                        }
-                        if (segments.Count == 0 && q.SegmentNumbers != null)
-                        {
-                            foreach (int n in q.SegmentNumbers) segments.Add(n);
-                        }
-
-                        JObject record = new JObject();
-                        record["fq_number"] = q.Number;
-                        record["segments"] = segments;
-                        records.Add(record);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                DiagnosticLog.Error("GalileoFareService.BuildSyncFares", ex);
+                records.Add(new JObject { ["segments"] = fare["segment_numbers"] });
             }
             return records;
         }
