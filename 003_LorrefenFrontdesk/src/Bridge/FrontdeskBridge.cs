@@ -84,10 +84,10 @@ namespace Lorrefen.Frontdesk.Bridge
             {
                 int optionId = JObject.Parse(requestJson)["quote_option_id"].Value<int>();
                 SalesApiClient api = new SalesApiClient();
-                GalileoLiveReprice.Result r = Reprice(api, optionId);
-                BookResult b = Comparable(r)
-                    ? api.RepriceOnly(optionId, r.Total, Date(r.TicketBy), r.BaseFare, r.Taxes, r.Currency)
-                    : api.RepriceOnly(optionId, JValue.CreateNull());
+                GalileoLiveReprice.Result r = Reprice(api, optionId, Helper.GetBookingFile());
+                GalileoLiveReprice.Result fare = Comparable(r) ? r : null;
+                BookResult b = api.RepriceOnly(optionId, fare != null ? (JToken)fare.Total : JValue.CreateNull(),
+                    Date(fare?.TicketBy), fare?.BaseFare, fare?.Taxes, fare?.Currency);
                 return BookReply(b, r);
             }
             catch (Exception ex)
@@ -114,12 +114,11 @@ namespace Lorrefen.Frontdesk.Bridge
                 if (bf == null || bf.IsEmpty) return Error("No booking file open");
 
                 SalesApiClient api = new SalesApiClient();
-                GalileoLiveReprice.Result r = Reprice(api, optionId);
-                bool comparable = Comparable(r);
-                BookResult b = api.BookOption(optionId, comparable ? r.Total : (double?)null, bf.RecordLocator,
+                GalileoLiveReprice.Result r = Reprice(api, optionId, bf);
+                GalileoLiveReprice.Result fare = Comparable(r) ? r : null;
+                BookResult b = api.BookOption(optionId, fare?.Total, bf.RecordLocator,
                     Capture(bf).Passengers, PluginAuth.Instance.EntityId, bookingId,
-                    comparable ? Date(r.TicketBy) : null, comparable ? r.BaseFare : (double?)null,
-                    comparable ? r.Taxes : (double?)null, comparable ? r.Currency : null);
+                    Date(fare?.TicketBy), fare?.BaseFare, fare?.Taxes, fare?.Currency);
                 return BookReply(b, r);
             }
             catch (Exception ex)
@@ -158,12 +157,12 @@ namespace Lorrefen.Frontdesk.Bridge
             }
         }
 
-        /// <summary>The live reprice of the open booking in the option's stored currency.</summary>
-        private static GalileoLiveReprice.Result Reprice(SalesApiClient api, int optionId)
+        /// <summary>The live reprice of the booking in the option's stored currency.</summary>
+        private static GalileoLiveReprice.Result Reprice(SalesApiClient api, int optionId, BookingFile bf)
         {
             JObject context = api.GetQuoteOptionContext(optionId);
             string currency = context != null && context["currency"] != null ? context["currency"].ToString() : null;
-            return GalileoLiveReprice.Reprice(Helper.GetBookingFile(), currency);
+            return GalileoLiveReprice.Reprice(bf, currency);
         }
 
         private static bool Comparable(GalileoLiveReprice.Result r)
