@@ -19,7 +19,7 @@ namespace Lorrefen.Tests
         {
             using (ApiServer server = TestHost.StartApi("Sales/accounts.json"))
             {
-                TestHost.LoadSession("Sales/session.json");
+                GalileoDesktopFactory host = TestHost.LoadSession("Sales/session.json");
                 TestHost.StoreKey(server.BaseUrl, "3XK1", "key-harbour");
 
                 JObject body = new BookingSyncService().BuildPnrSyncPayload(Helper.GetBookingFile());
@@ -63,6 +63,12 @@ namespace Lorrefen.Tests
                 Assert.Equal("UNCHANGED", (string)again["reverify_status"]);
                 Assert.Equal(0, (int)again["segments_updated"]);
                 Assert.Equal((int)first["booking_id"], (int)again["booking_id"]);
+
+                // A split itinerary: the JL fare has no segment detail of its own and keeps to its quote's segment.
+                host.RetrieveBookingFile("SPL002");
+                Assert.Equal(new[] { "1|QR|QR|1572345678903", "2|JL|JL|1312345678904" },
+                    new BookingSyncService().BuildPnrSyncPayload(Helper.GetBookingFile())["fares"].Select(f => string.Join(",", f["segments"])
+                        + "|" + f["supplier"]["validating_carrier"] + "|" + f["supplier"]["plating_carrier"] + "|" + string.Join(",", f["supplier"]["ticket_numbers"])));
             }
         }
 

@@ -144,6 +144,14 @@ namespace Lorrefen.Tests
                 Assert.Empty(server.Requests());
                 Assert.Equal(15, interval.GetValue(null));
 
+                // With no entry since start-up the idle time counts from Start(), not from an entry before it.
+                QueueData.SetStatic(typeof(ConsultantActivity), "lastTicks", DateTime.UtcNow.AddMinutes(-10).Ticks);
+                QueueSweepScheduler.Start();
+                QueueSweepScheduler.Stop();
+                onTick.Invoke(null, new object[] { null });
+                Assert.Empty(server.Requests());
+
+                // The first tick, that long after start-up with no entry, runs the pass.
                 QueueData.SetStatic(typeof(ConsultantActivity), "lastTicks", DateTime.UtcNow.AddMinutes(-2).Ticks);
                 onTick.Invoke(null, new object[] { null });
                 Assert.Single(server.Requests(), r => (string)r["path"] == EventsPath);

@@ -13,15 +13,19 @@ namespace Lorrefen.Frontdesk.Sales
     internal static class GalileoFareService
     {
         /// <summary>
-        /// One record per filed fare, with the fare's segment numbers, read from the filed
-        /// fares as the TravMIS seed reads them; empty when there are none.
+        /// One record per filed fare, with the fare's segment numbers (else its quote's), read
+        /// from the filed fares as the TravMIS seed reads them; empty when there are none.
         /// </summary>
         public static JArray BuildSyncFares(BookingFile bf)
         {
             JArray records = new JArray();
             foreach (JObject fare in FiledFareReader.Read(bf).OfType<JObject>())
             {
-                records.Add(new JObject { ["segments"] = fare["segment_numbers"] });
+                // A fare with no segment detail of its own covers its filed fare quote's segments.
+                JArray segments = (JArray)fare["segment_numbers"];
+                AirFiledFareQuote quote = segments.Count > 0 ? null : bf.FiledFares.FirstOrDefault(q => q != null && q.Number == (int)fare["fq_number"]);
+                if (quote != null && quote.SegmentNumbers != null) segments = new JArray(quote.SegmentNumbers);
+                records.Add(new JObject { ["segments"] = segments });
             }
             return records;
         }

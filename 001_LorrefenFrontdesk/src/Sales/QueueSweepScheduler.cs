@@ -50,6 +50,7 @@ namespace Lorrefen.Frontdesk.Sales
             lock (Gate)
             {
                 if (timer != null) return; // already armed
+                ConsultantActivity.Note(); // with no entry yet, idle time counts from start-up
                 timer = new System.Threading.Timer(OnTick, null, InitialDelay,
                     System.Threading.Timeout.InfiniteTimeSpan // re-armed by Finish()
                     );
