@@ -1,7 +1,8 @@
 // Stand-in for Travelport TravelData's Galileo desktop connection (the GDS, not served): the open
 // booking's displays and changes. *SVC<n>, TTB<n> and FLS<n> show an air segment's legs (meal,
 // other services, CO2, terminals, times, miles) from the booking's JSON; *DI lists its DI remarks,
-// DI.<n>@ removes one and DI.FT-<text> adds one; GetValidTicketInfoMods gives a passenger's tickets.
+// DI.<n>@ removes one and DI.FT-<text> adds one; GetValidTicketInfoMods gives a passenger's tickets;
+// SetSegmentDetails applies a segment's terminal history.
 // Ticket XML (TicketInfoDisplay_*, ETicketRetrieval_*) is not answered: the plugin sends it only
 // when a Galileo DFL file is installed on disk, which is never the case here.
 using System;
@@ -78,6 +79,21 @@ namespace Travelport.TravelData.Factory
                 });
             }
             return new TicketInfo { TicketData = new ReadOnlyCollection<TicketData>(issued) };
+        }
+
+        /// <summary>
+        /// Applies the host's terminal history to an air segment of the open booking: the terminals
+        /// named by the segment's "TerminalHistory" ("Origin", "Destination") in its JSON.
+        /// </summary>
+        public override void SetSegmentDetails(AirSegment segment)
+        {
+            BookingFile open = OpenBooking;
+            if (open == null) return;
+            JObject history = (BookingRaw(open)["AirSegments"] as JArray ?? new JArray()).OfType<JObject>()
+                .FirstOrDefault(s => (int?)s["SegmentNumber"] == segment.SegmentNumber)?["TerminalHistory"] as JObject;
+            if (history == null) return;
+            segment.OriginTerminal = (string)history["Origin"];
+            segment.DestinationTerminal = (string)history["Destination"];
         }
 
         /// <summary>

@@ -1,6 +1,9 @@
+using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Lorrefen.Frontdesk.Bridge;
+using Lorrefen.Frontdesk.Sales;
 using Lorrefen.Stubs.LorrefenApi;
 using Lorrefen.TravMis.Common;
 using Newtonsoft.Json.Linq;
@@ -79,6 +82,29 @@ namespace Lorrefen.Tests
                 Assert.Equal(new[] { "SMITH/JOHN MR|ADT", "SMITH/EMMA|CHD" }, seed["passengers"].Select(p => p["name"] + "|" + p["passenger_type"]));
                 Assert.Equal(new JObject { ["base"] = 700.0, ["taxes"] = 200.0, ["total"] = 900.0, ["currency"] = "GBP" }, seed["filed_fare"]);
                 Assert.Equal(new[] { "120.50", "79.50" }, seed["fare_quotes"].Select(f => (string)f["taxes"]));
+            }
+        }
+
+        [Fact]
+        public void SeedReadsHotelRatesAndTheTicketDeadlineTheSameUnderACommaDecimalCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+                JObject pnr = new JObject
+                {
+                    ["ticket_time_limit"] = new DateTime(2026, 12, 5),
+                    ["hotel_segments"] = new JArray { new JObject { ["nights"] = 2, ["rate_amount"] = 89.5m } }
+                };
+
+                JObject seed = SeedBuilder.BuildSeed(new CapturedItinerary { Pnr = pnr });
+                Assert.Equal("2026-12-05", (string)seed["ticket_by"]);
+                Assert.Equal(179.0, (double)seed["segments"][0]["cost"]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
 

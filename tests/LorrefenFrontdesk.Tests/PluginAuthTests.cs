@@ -85,6 +85,12 @@ namespace Lorrefen.Tests
             Assert.StartsWith("Plugin login failed: could not reach the server (", UIHelper.Instance.MessageBoxes.Single());
             Assert.Null(PluginAuth.Instance.Token);
             Assert.Equal(LiveKey, new ApiKeyStore(closed).Get("3XK1").ApiKey);
+
+            // With no terminal in front there is no agency to read, and nothing throws.
+            UIHelper.Instance.CurrentTEControl = null;
+            Utils none = new Utils();
+            none.GetAgencyInformation();
+            Assert.Null(none.AgencyPCC);
         }
 
         [Fact]

@@ -80,6 +80,27 @@ namespace Lorrefen.Tests
         }
 
         [Fact]
+        public void TerminalsTheHostAddsReachTheSegmentAndASplitRemarkAloneIsNoDivide()
+        {
+            foreach (var extractor in Extractors)
+            {
+                GalileoDesktopFactory host = TestHost.LoadSession("Booking/session.json");
+                host.Open("SPR003");
+                BookingFile bf = Helper.GetBookingFile();
+                JObject root = Extract(extractor, bf);
+                JToken segment = root["pnr"]["air_segments"][0];
+                Assert.Equal("LHR(5)-JFK(8)", Place(segment["origin"]) + "-" + Place(segment["destination"]));
+                Func<JObject, IEnumerable<string>> warnings = r => (r["extraction_warnings"] ?? new JArray()).Select(w => (string)w["code"]);
+                Assert.DoesNotContain("ticketTkneOnly", warnings(root));
+
+                // The same booking flagged as divided looks for its TKNE-only ticket.
+                bf.BookingFileIsSplit = true;
+                root = Extract(extractor, bf);
+                Assert.Single(warnings(root), "ticketTkneOnly");
+            }
+        }
+
+        [Fact]
         public void EmptyBookingAndMissingGalileoFactoryTakeTheirCheckedPaths()
         {
             foreach (var extractor in Extractors)

@@ -2,6 +2,7 @@ using Lorrefen.TravMis.Mis;
 using Lorrefen.TravMis.Seed;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -70,6 +71,28 @@ namespace Lorrefen.Tests
             Assert.Equal("GBP", (string)seed["exchange_rate"]["from"]);
             Assert.Equal("1", (string)seed["exchange_rate"]["rate"]);
             Assert.Equal("DI.FT-REF 1", (string)seed["di_lines"][0]["text"]);
+        }
+
+        [Fact]
+        public void NumericAmountsReadTheSameUnderACommaDecimalCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+                JObject pnr = Pnr("I", "D");
+                pnr["air_segments"][0]["legs"][0]["carbon_emission_economy"] = 512.345;
+                JArray fares = Fares("GBP");
+                fares[1]["taxes"] = 50.5;
+
+                JObject fare = (JObject)SeedMapper.Build(pnr, fares, "BOS", "ZZA", "GBP", null)["fares"][0];
+                Assert.Equal("552.35", (string)fare["co2_kg"]);
+                Assert.Equal("50.50", (string)fare["taxes"]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -489,7 +489,7 @@ namespace Lorrefen.Frontdesk.DataLayer
 
             foreach (AirSegment segment in bookingFile.AirSegments)
             {
-                string segDate = segment.StartDateTime.ToString("yyyyMMdd");
+                string segDate = segment.StartDateTime.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
                 string airline = segment.Carrier != null ? (segment.Carrier.Code ?? "") : "";
                 string origin = segment.Origin != null ? (segment.Origin.Code ?? "") : "";
                 string dest = segment.Destination != null ? (segment.Destination.Code ?? "") : "";

@@ -252,7 +252,7 @@ namespace Lorrefen.Frontdesk.DataLayer
                 string originCode = segment.Origin != null ? segment.Origin.Code ?? "" : "";
                 string destCode = segment.Destination != null ? segment.Destination.Code ?? "" : "";
                 string carrierCode = segment.Carrier != null ? segment.Carrier.Code ?? "" : "";
-                string segDate = segment.StartDateTime.ToString("yyyyMMdd");
+                string segDate = segment.StartDateTime.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 var segNodes = doc.GetElementsByTagName("AirSegInfo");
                 foreach (XmlNode sn in segNodes)
                 {
@@ -492,11 +492,11 @@ namespace Lorrefen.Frontdesk.DataLayer
         }
 
         // True when this PNR was DIVIDED. The authoritative test is the API flag
-        // BookingFileIsSplit; the remark is only a fallback. Memoised.
+        // BookingFileIsSplit; a split remark alone does not make it divided. Memoised.
         private bool IsDividedBooking()
         {
             if (!isDividedBooking.HasValue)
-                isDividedBooking = SafeIsSplit(bookingFile) || FindSplitOriginalLocator() != null;
+                isDividedBooking = SafeIsSplit(bookingFile);
             return isDividedBooking.Value;
         }
     }

@@ -470,7 +470,7 @@ namespace Lorrefen.Frontdesk.DataLayer
                 string segOrigin      = segment.Origin == null  ? "" : (segment.Origin.Code  ?? "");
                 string segDestination = segment.Destination == null ? "" : (segment.Destination.Code ?? "");
                 string segCarrier     = segment.Carrier == null ? "" : (segment.Carrier.Code ?? "");
-                string segDate        = segment.StartDateTime.ToString("yyyyMMdd");
+                string segDate        = segment.StartDateTime.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
                 foreach (List<XmlNode> section in GroupTicketSections(ticketInfo))
                 {

@@ -271,6 +271,26 @@ namespace Lorrefen.Frontdesk.DataLayer
                 segObj["operating_flight_name"] = seg.OperatingFlightName;
                 segObj["is_codeshare"] = (seg.OperatedBy != null && (seg.Carrier == null || seg.OperatedBy.Code != seg.Carrier.Code));
 
+                // Populate per-leg terminal/booking_class data from TerminalHistoryGrid.
+                //
+                // GalileoDesktopFactory.SetSegmentDetails() calls InquireTerminalHistoryGridTransaction
+                // which returns TerminalHistory data. The result is applied to the AirSegment's
+                // TD objects: ts/te for terminals, bkccd for booking class, canChange for host change,
+                // and new legs when the "change only hostSegmentRef" flag is not set.
+                if (galileoFactory != null)
+                {
+                    try
+                    {
+                        galileoFactory.SetSegmentDetails(seg);
+                    }
+                    catch (Exception ex)
+                    {
+                        AddWarning("setSegmentDetails",
+                            "SetSegmentDetails failed for segment " + seg.SegmentNumber + ": " + ex.Message,
+                            new { segmentNumber = seg.SegmentNumber }, ex);
+                    }
+                }
+
                 // Terminal resolution — prefer leg-level terminals over
                 // segment-level terminals: the first leg's origin terminal
                 // and the last leg's destination terminal win when present.
@@ -324,26 +344,6 @@ namespace Lorrefen.Frontdesk.DataLayer
 
                 // Vendor locator
                 segObj["vendor_locator"] = GetVendorLocator(vendorLocators, seg.Carrier != null ? seg.Carrier.Code : null);
-
-                // Populate per-leg terminal/booking_class data from TerminalHistoryGrid.
-                //
-                // GalileoDesktopFactory.SetSegmentDetails() calls InquireTerminalHistoryGridTransaction
-                // which returns TerminalHistory data. The result is applied to the AirSegment's
-                // TD objects: ts/te for terminals, bkccd for booking class, canChange for host change,
-                // and new legs when the "change only hostSegmentRef" flag is not set.
-                if (galileoFactory != null)
-                {
-                    try
-                    {
-                        galileoFactory.SetSegmentDetails(seg);
-                    }
-                    catch (Exception ex)
-                    {
-                        AddWarning("setSegmentDetails",
-                            "SetSegmentDetails failed for segment " + seg.SegmentNumber + ": " + ex.Message,
-                            new { segmentNumber = seg.SegmentNumber }, ex);
-                    }
-                }
 
                 segObj["legs"] = ExtractLegs(seg, segEquipCode, segEquipName);
 

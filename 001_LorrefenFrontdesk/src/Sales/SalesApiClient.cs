@@ -292,7 +292,7 @@ namespace Lorrefen.Frontdesk.Sales
         {
             FareShopResult result = new FareShopResult { QuoteId = quoteId };
             JToken data = resp != null ? resp["data"] : null;
-            if (data != null)
+            if (data != null && data.Type == JTokenType.Object)
             {
                 result.Success = true;
                 result.QuoteId = data["quote_id"] != null ? data["quote_id"].Value<Int32>() : quoteId;
@@ -317,7 +317,7 @@ namespace Lorrefen.Frontdesk.Sales
         {
             BookResult result = new BookResult { RecordLocator = recordLocator };
             JToken data = resp != null ? resp["data"] : null;
-            if (data != null)
+            if (data != null && data.Type == JTokenType.Object)
             {
                 result.Success = true;
                 result.BookingId = data["booking_id"] != null ? data["booking_id"].Value<Int32>() : 0;

@@ -96,7 +96,7 @@ namespace Lorrefen.Frontdesk.Sales
             JToken tl = pnr["ticket_time_limit"];
             DateTime td;
             if (tl != null && tl.Type != JTokenType.Null && !string.IsNullOrEmpty(tl.ToString())
-                && DateTime.TryParse(tl.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out td))
+                && TryIso(tl, out td))
                 seed["ticket_by"] = td.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
             seed["fare_quotes"] = cap.FareQuotes ?? new JArray();
@@ -232,7 +232,7 @@ namespace Lorrefen.Frontdesk.Sales
         private static double DblOf(JToken t)
         {
             double d;
-            if (t == null || !double.TryParse(t.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out d)) return 0;
+            if (t == null || !double.TryParse((t as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out d)) return 0;
             return d;
         }
     }

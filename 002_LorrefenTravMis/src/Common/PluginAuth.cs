@@ -18,6 +18,7 @@ namespace Lorrefen.TravMis.Common
     internal class PluginAuth
     {
         private static PluginAuth instance;
+        private static readonly object instanceLock = new object();
         private string apiUrl;
         private readonly ApiKeyStore keyStore;
 
@@ -40,11 +41,14 @@ namespace Lorrefen.TravMis.Common
         {
             get
             {
-                if (instance == null)
+                lock (instanceLock)
                 {
-                    instance = new PluginAuth();
+                    if (instance == null)
+                    {
+                        instance = new PluginAuth();
+                    }
+                    return instance;
                 }
-                return instance;
             }
         }
 

@@ -556,7 +556,7 @@ namespace Lorrefen.TravMis.DataLayer
             {
                 // The segment date is formatted to the XML's yyyyMMdd shape so the raw Dt text can
                 // be compared directly.
-                string segDate = seg.StartDateTime.ToString("yyyyMMdd");
+                string segDate = seg.StartDateTime.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 string segCarrier = (seg.Carrier != null) ? (seg.Carrier.Code ?? "") : "";
                 string origin = (seg.Origin != null) ? (seg.Origin.Code ?? "") : "";
                 string destination = (seg.Destination != null) ? (seg.Destination.Code ?? "") : "";

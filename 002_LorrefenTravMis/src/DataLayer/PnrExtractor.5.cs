@@ -331,7 +331,7 @@ namespace Lorrefen.TravMis.DataLayer
                 string segCarrier = segment.Carrier?.Code ?? "";
                 // Dt in the XML is compared as a plain string, so it must hold the same yyyyMMdd
                 // form that this line produces.
-                string segDate = segment.StartDateTime.ToString("yyyyMMdd");
+                string segDate = segment.StartDateTime.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
                 // First pass: date, carrier and both airports must all match, which picks the
                 // right record when the same city pair is flown more than once.
@@ -586,13 +586,13 @@ namespace Lorrefen.TravMis.DataLayer
         }
 
         /// <summary>
-        /// Computed once per extractor and cached in the nullable field. The remark scan only runs
-        /// when the booking-file flag is false. Later changes to bookingFile are not picked up.
+        /// Computed once per extractor and cached in the nullable field. The booking-file flag
+        /// decides; a split remark alone does not. Later changes to bookingFile are not picked up.
         /// </summary>
         private bool IsDividedBooking()
         {
             if (!isDividedBooking.HasValue)
-                isDividedBooking = SafeIsSplit(bookingFile) || FindSplitOriginalLocator() != null;
+                isDividedBooking = SafeIsSplit(bookingFile);
             return isDividedBooking.Value;
         }
     }

@@ -277,6 +277,23 @@ namespace Lorrefen.TravMis.DataLayer
                 segObj["is_codeshare"] = segment.OperatedBy != null &&
                     (segment.Carrier == null || segment.OperatedBy.Code != segment.Carrier.Code);
 
+                // Enrich with DAM terminal data via SetSegmentDetails
+                if (factory != null)
+                {
+                    try
+                    {
+                        factory.SetSegmentDetails(segment);
+                    }
+                    catch (Exception ex)
+                    {
+                        AddWarning(
+                            "setSegmentDetails",
+                            "SetSegmentDetails failed for segment " + segment.SegmentNumber + ": " + ex.Message,
+                            new { segmentNumber = segment.SegmentNumber },
+                            ex);
+                    }
+                }
+
                 // Use terminal data from segment legs if available (more reliable than AirSegment terminal props)
                 string originTerminal = segment.OriginTerminal ?? "";
                 string destTerminal = segment.DestinationTerminal ?? "";
@@ -335,23 +352,6 @@ namespace Lorrefen.TravMis.DataLayer
                 // Matched by the marketing carrier's code. A null code is passed through when the
                 // carrier is unknown.
                 segObj["vendor_locator"] = GetVendorLocator(vendorLocators, segment.Carrier != null ? segment.Carrier.Code : null);
-
-                // Enrich with DAM terminal data via SetSegmentDetails
-                if (factory != null)
-                {
-                    try
-                    {
-                        factory.SetSegmentDetails(segment);
-                    }
-                    catch (Exception ex)
-                    {
-                        AddWarning(
-                            "setSegmentDetails",
-                            "SetSegmentDetails failed for segment " + segment.SegmentNumber + ": " + ex.Message,
-                            new { segmentNumber = segment.SegmentNumber },
-                            ex);
-                    }
-                }
 
                 segObj["legs"] = ExtractLegs(segment, segEquipCode, segEquipName);
 

@@ -320,7 +320,7 @@ namespace Lorrefen.TravMis.Seed
         {
             v = 0m;
             return t != null && t.Type != JTokenType.Null
-                && decimal.TryParse(t.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+                && decimal.TryParse((t as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
         }
 
         private static string MoneyText(JToken t)
