@@ -63,6 +63,8 @@ namespace Lorrefen.Tests
             {
                 HostSession.Load(new JObject { ["SignedIn"] = false });
                 Assert.Equal("Lorrefen queue sweep: skipped — no Galileo desktop factory — not signed in?", new QueueSweepService().RunPass(true).Text);
+                Travelport.Smartpoint.Helpers.UI.UIHelper.Instance.CurrentTEControl = null;
+                Assert.Equal("Lorrefen queue sweep: skipped — no Galileo desktop factory — not signed in?", new QueueSweepService().RunPass(true).Text);
 
                 JObject session = QueueData.Read("session.json");
                 session.Remove("Queues");

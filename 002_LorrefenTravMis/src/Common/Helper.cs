@@ -15,7 +15,7 @@ namespace Lorrefen.TravMis.Common
         {
             GalileoDesktopFactory returnValue;
 
-            returnValue = UIHelper.Instance.CurrentTEControl.Connection.CommunicationFactory as GalileoDesktopFactory;
+            returnValue = UIHelper.Instance.CurrentTEControl?.Connection?.CommunicationFactory as GalileoDesktopFactory;
 
             return returnValue;
         }
@@ -63,7 +63,7 @@ namespace Lorrefen.TravMis.Common
 
             TEControl connectionControl = UIHelper.Instance.CurrentTEControl;
 
-            if (connectionControl.Connection.CommunicationFactory is GalileoDesktopFactory)
+            if (connectionControl?.Connection?.CommunicationFactory is GalileoDesktopFactory)
             {
                 returnBookingFile = PnrHelper.Instance.RefreshCurrentBookingFile(true, connectionControl, connectionControl.Connection);
             }
