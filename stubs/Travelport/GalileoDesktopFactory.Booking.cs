@@ -89,8 +89,7 @@ namespace Travelport.TravelData.Factory
         {
             BookingFile open = OpenBooking;
             if (open == null) return;
-            JObject history = (BookingRaw(open)["AirSegments"] as JArray ?? new JArray()).OfType<JObject>()
-                .FirstOrDefault(s => (int?)s["SegmentNumber"] == segment.SegmentNumber)?["TerminalHistory"] as JObject;
+            JObject history = RawSegment(open, segment)?["TerminalHistory"] as JObject;
             if (history == null) return;
             segment.OriginTerminal = (string)history["Origin"];
             segment.DestinationTerminal = (string)history["Destination"];
@@ -216,8 +215,7 @@ namespace Travelport.TravelData.Factory
         /// </summary>
         private List<HostLeg> HostLegs(BookingFile open, AirSegment air)
         {
-            JObject rawSegment = (BookingRaw(open)["AirSegments"] as JArray ?? new JArray()).OfType<JObject>()
-                .FirstOrDefault(s => (int?)s["SegmentNumber"] == air.SegmentNumber) ?? new JObject();
+            JObject rawSegment = RawSegment(open, air) ?? new JObject();
             List<JObject> rawLegs = (rawSegment["Legs"] as JArray ?? new JArray()).OfType<JObject>().ToList();
             List<HostLeg> legs = new List<HostLeg>();
             if (air.Legs.Count == 0)
@@ -240,6 +238,13 @@ namespace Travelport.TravelData.Factory
                 legs.Add(leg);
             }
             return legs;
+        }
+
+        /// <summary>The air segment's own JSON object in the booking's, or null.</summary>
+        private JObject RawSegment(BookingFile open, AirSegment air)
+        {
+            return (BookingRaw(open)["AirSegments"] as JArray ?? new JArray()).OfType<JObject>()
+                .FirstOrDefault(s => (int?)s["SegmentNumber"] == air.SegmentNumber);
         }
 
         /// <summary>The booking's own JSON object in the session.</summary>

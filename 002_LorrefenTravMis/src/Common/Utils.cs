@@ -26,7 +26,7 @@ namespace Lorrefen.TravMis.Common
         {
 
             // Lets get us the factory first
-            GalileoDesktopFactory factory = UIHelper.Instance.CurrentTEControl?.Connection?.CommunicationFactory as GalileoDesktopFactory;
+            GalileoDesktopFactory factory = Helper.GetDesktopFactory();
             if (factory == null) return;
 
 
