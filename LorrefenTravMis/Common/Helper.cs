@@ -13,11 +13,7 @@ namespace Lorrefen.TravMis.Common
     {
         public static GalileoDesktopFactory GetDesktopFactory()
         {
-            GalileoDesktopFactory returnValue;
-
-            returnValue = UIHelper.Instance.CurrentTEControl?.Connection?.CommunicationFactory as GalileoDesktopFactory;
-
-            return returnValue;
+            return UIHelper.Instance.CurrentTEControl?.Connection?.CommunicationFactory as GalileoDesktopFactory;
         }
 
         public static object GetCurrentConnection()
@@ -59,16 +55,14 @@ namespace Lorrefen.TravMis.Common
 
         public static BookingFile GetBookingFile()
         {
-            BookingFile returnBookingFile = null;
-
             TEControl connectionControl = UIHelper.Instance.CurrentTEControl;
 
             if (connectionControl?.Connection?.CommunicationFactory is GalileoDesktopFactory)
             {
-                returnBookingFile = PnrHelper.Instance.RefreshCurrentBookingFile(true, connectionControl, connectionControl.Connection);
+                return PnrHelper.Instance.RefreshCurrentBookingFile(true, connectionControl, connectionControl.Connection);
             }
 
-            return returnBookingFile;
+            return null;
         }
 
         public static void SendTerminalOutput(String msg, Boolean addSOM = true, Boolean delay = false)
