@@ -117,17 +117,17 @@ namespace Lorrefen.TravMis.Common
         /// </summary>
         public static List<string> GetRecentEntries(int n)
         {
-            var out_ = new List<string>();
+            var entries = new List<string>();
             try
             {
                 string active = Path.Combine(LogDirectory, "travmis.log");
-                if (!File.Exists(active)) return out_;
+                if (!File.Exists(active)) return entries;
                 string[] lines = File.ReadAllLines(active);
                 int start = Math.Max(0, lines.Length - n);
-                for (int i = start; i < lines.Length; i++) out_.Add(lines[i]);
+                for (int i = start; i < lines.Length; i++) entries.Add(lines[i]);
             }
             catch { }
-            return out_;
+            return entries;
         }
 
         // ─── Internals ───

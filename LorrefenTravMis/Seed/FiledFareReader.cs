@@ -23,8 +23,8 @@ namespace Lorrefen.TravMis.Seed
                 if (bf == null || bf.FiledFares == null)
                     return arr;
 
-                var gc = Helper.GetDesktopFactory();
-                if (gc == null)
+                var factory = Helper.GetDesktopFactory();
+                if (factory == null)
                     return arr;
 
                 var nums = new Collection<int>();
@@ -33,7 +33,7 @@ namespace Lorrefen.TravMis.Seed
                 if (nums.Count == 0)
                     return arr;
 
-                BookingFile full = gc.RetrieveCurrentBookingFile(nums);
+                BookingFile full = factory.RetrieveCurrentBookingFile(nums);
                 if (full == null || full.FiledFares == null)
                     return arr;
 

@@ -36,14 +36,14 @@ namespace Lorrefen.TravMis.Views
             StackPanel root = new StackPanel { Margin = new Thickness(20) };
 
             // Intro text
-            var injected = intro;
-            if (string.IsNullOrEmpty(injected))
-                injected = "Enter your organization API key.\nYou can get this from your administrator.";
+            var introText = intro;
+            if (string.IsNullOrEmpty(introText))
+                introText = "Enter your organization API key.\nYou can get this from your administrator.";
             if (!string.IsNullOrEmpty(pcc))
-                injected = "PCC: " + pcc + "\n" + injected;
+                introText = "PCC: " + pcc + "\n" + introText;
             root.Children.Add(new TextBlock
             {
-                Text = injected,
+                Text = introText,
                 Margin = new Thickness(0, 0, 0, 12),
                 FontSize = 13,
                 TextWrapping = TextWrapping.Wrap
