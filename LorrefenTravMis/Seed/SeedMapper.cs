@@ -34,7 +34,7 @@ namespace Lorrefen.TravMis.Seed
             o["pcc"] = Str(p["pcc"]);
             o["agent_sign"] = string.IsNullOrEmpty(agentSign) ? (JToken)JValue.CreateNull() : agentSign;
             o["passengers"] = Passengers(p);
-            o["phones"] = Distinct(p, "phone", delegate(string v) { return (JToken)new JObject { ["number"] = v, ["type"] = JValue.CreateNull() }; });
+            o["phones"] = Distinct(p, "phone", delegate(string v) { return new JObject { ["number"] = v, ["type"] = JValue.CreateNull() }; });
             o["emails"] = Distinct(p, "email", delegate(string v) { return v; });
             o["created_date"] = CreatedDate(Str(p["booking_date"]));
             o["destination"] = string.IsNullOrEmpty(destinationCode) ? (JToken)JValue.CreateNull() : destinationCode;
@@ -209,7 +209,7 @@ namespace Lorrefen.TravMis.Seed
                 {
                     ["fq_number"] = Int(fq["fq_number"]),
                     ["passenger_number"] = pn,
-                    ["passenger_name"] = names.ContainsKey(pn) ? (JToken)names[pn] : (JToken)JValue.CreateNull(),
+                    ["passenger_name"] = names.ContainsKey(pn) ? (JToken)names[pn] : JValue.CreateNull(),
                     ["currency"] = ccy,
                     ["filed"] = MoneyText(fq["base"]),
                     ["taxes"] = MoneyText(fq["taxes"]),
@@ -296,7 +296,7 @@ namespace Lorrefen.TravMis.Seed
             DateTime d;
             return DateTime.TryParse(bookingDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)
                 ? (JToken)d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
-                : (JToken)JValue.CreateNull();
+                : JValue.CreateNull();
         }
 
         private static string Code(JToken loc)
