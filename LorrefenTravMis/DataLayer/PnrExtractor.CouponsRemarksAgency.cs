@@ -26,7 +26,7 @@ using Travelport.TravelData.Factory;
 namespace Lorrefen.TravMis.DataLayer
 {
     // ============================================================
-    // SECTION B-5: PnrExtractor — COUPONS / REMARKS / AGENCY
+    // PnrExtractor — COUPONS / REMARKS / AGENCY
     // ============================================================
     // Parses ticket XML <ValidTicketInfo>...</ValidTicketInfo>
     // Helpers: ExtractCouponsFromXml, BuildCouponStatusBySegment, BuildCouponStatusBySegmentAllTickets,
@@ -36,7 +36,7 @@ namespace Lorrefen.TravMis.DataLayer
     internal partial class PnrExtractor
     {
         // ============================================================
-        // SECTION B-6: COUPONS
+        // COUPONS
         // ============================================================
         private JArray ExtractCouponsFromXml(string ticketNumber, int passengerNumber, GalileoDesktopFactory factory)
         {
@@ -244,9 +244,6 @@ namespace Lorrefen.TravMis.DataLayer
             return coupons;
         }
 
-        // ============================================================
-        // SECTION B-6a: BuildCouponStatusBySegmentAllTickets
-        // ============================================================
         private Dictionary<int, string> BuildCouponStatusBySegmentAllTickets(GalileoDesktopFactory factory)
         {
             // Despite its name, this map is keyed by booking segment number, and it merges
@@ -311,9 +308,6 @@ namespace Lorrefen.TravMis.DataLayer
             return byCouponNumber;
         }
 
-        // ============================================================
-        // SECTION B-6c: BuildCouponStatusBySegment
-        // ============================================================
         private Dictionary<int, string> BuildCouponStatusBySegment(string ticketNumber, int passengerNumber, GalileoDesktopFactory factory)
         {
             // Keyed by booking segment number. A null factory returns an empty map without a
@@ -395,9 +389,6 @@ namespace Lorrefen.TravMis.DataLayer
             return byCouponNumber;
         }
 
-        // ============================================================
-        // SECTION B-6d: GetTicketIssueDateFromXml
-        // ============================================================
         private string GetTicketIssueDateFromXml(string ticketNumber, int passengerNumber, GalileoDesktopFactory factory)
         {
             // Every failure path returns an empty string, so callers cannot tell a missing date
@@ -424,9 +415,6 @@ namespace Lorrefen.TravMis.DataLayer
             }
         }
 
-        // ============================================================
-        // SECTION B-6e: GroupTicketSections
-        // ============================================================
         // Group <ValidTicketInfo> children into tickets. A <ETicketNum> opens a new ticket;
         // all subsequent elements belong to that ticket until the next <ETicketNum>.
         // This prevents collisions when two tickets share a FirstTkNum prefix (e.g. ...030 and ...035).
@@ -465,9 +453,6 @@ namespace Lorrefen.TravMis.DataLayer
             return sections;
         }
 
-        // ============================================================
-        // SECTION B-6f: FindMatchingTicketSection
-        // ============================================================
         // Pick the section whose FirstTkNum..LastTkNum range contains the requested numeric ticket.
         // LastTkNum may be short (e.g. "040" vs FirstTkNum "2242195968040") — expand prefix before comparing.
         // Fallback: if no range match, return the first section (if any) so existing structure still works.
@@ -494,9 +479,6 @@ namespace Lorrefen.TravMis.DataLayer
             return sections[0];
         }
 
-        // ============================================================
-        // SECTION B-6g: FindSiblingInSection
-        // ============================================================
         // Find a named sibling (e.g. "FirstTkNum", "LastTkNum", "VndIssueDt") inside a section.
         // Returns: XmlNode or null if section is null or name is empty.
         private static XmlNode FindSiblingInSection(List<XmlNode> section, string name)
@@ -515,7 +497,7 @@ namespace Lorrefen.TravMis.DataLayer
         }
 
         // ============================================================
-        // SECTION B-7: SHARED UTILITIES
+        // SHARED UTILITIES
         // ============================================================
 
         private static bool IsInTicketRange(string numericPart, string firstTkNum, string lastTkNum)
@@ -636,7 +618,7 @@ namespace Lorrefen.TravMis.DataLayer
             return obj;
         }
         // ============================================================
-        // SECTION B-8: REMARKS
+        // REMARKS
         // ============================================================
         private JObject ExtractRemarks()
         {
@@ -671,7 +653,7 @@ namespace Lorrefen.TravMis.DataLayer
         }
 
         // ============================================================
-        // SECTION B-9: AGENCY
+        // AGENCY
         // ============================================================
         private JObject ExtractAgency()
         {
@@ -689,9 +671,6 @@ namespace Lorrefen.TravMis.DataLayer
             return agency;
         }
 
-        // ============================================================
-        // SECTION B-9b: GetSegmentServiceInfo
-        // ============================================================
         private ServiceInfo GetSegmentServiceInfo(GalileoDesktopFactory factory, int segmentNumber)
         {
             // Results are cached per segment number, including empty or failed results, so a
@@ -821,9 +800,6 @@ namespace Lorrefen.TravMis.DataLayer
             return info;
         }
 
-        // ============================================================
-        // SECTION B-9c: GetJourneyMetrics
-        // ============================================================
         private JourneyMetrics GetJourneyMetrics(GalileoDesktopFactory factory, int segmentNumber)
         {
             // Sends two commands per segment: TTB gives times per leg and FLS gives distances.
