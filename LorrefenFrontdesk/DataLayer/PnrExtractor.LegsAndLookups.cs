@@ -298,7 +298,7 @@ namespace Lorrefen.Frontdesk.DataLayer
             }
             catch (Exception ex)
             {
-                AddWarning("baggage", "GetBaggageFromTicketInfo failed for pax " + passenger.PassengerNumber + " seg " + ((Segment)segment).SegmentNumber + ": " + ex.Message, new { passenger = passenger.PassengerNumber, seg = ((Segment)segment).SegmentNumber }, ex);
+                AddWarning("baggage", "GetBaggageFromTicketInfo failed for pax " + passenger.PassengerNumber + " seg " + segment.SegmentNumber + ": " + ex.Message, new { passenger = passenger.PassengerNumber, seg = segment.SegmentNumber }, ex);
             }
             return "";
         }

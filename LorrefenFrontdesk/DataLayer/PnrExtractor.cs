@@ -380,7 +380,7 @@ namespace Lorrefen.Frontdesk.DataLayer
                         // if the segment's own TD value was missing.
                         if (si != null)
                         {
-                            if (string.IsNullOrEmpty((string)(segObj["equipment_code"] != null ? segObj["equipment_code"].ToString() : ""))
+                            if (string.IsNullOrEmpty(segObj["equipment_code"] != null ? segObj["equipment_code"].ToString() : "")
                                 && si.Legs.Count > 0 && !string.IsNullOrEmpty(si.Legs[0].Equipment))
                                 segObj["equipment_code"] = si.Legs[0].Equipment;
                         }

@@ -686,9 +686,7 @@ namespace Lorrefen.TravMis.DataLayer
 
             try
             {
-                // The factory must also be a CommunicationFactory; otherwise the cast throws, and
-                // the exception is caught below and reported as a warning.
-                var lines = ((CommunicationFactory)factory).SendTerminalCommand("*SVC" + segmentNumber);
+                var lines = factory.SendTerminalCommand("*SVC" + segmentNumber);
                 if (lines == null || lines.Count == 0)
                 {
                     // An empty reply is cached too, so the command is not resent for this segment.
@@ -816,7 +814,7 @@ namespace Lorrefen.TravMis.DataLayer
 
             try
             {
-                var lines = ((CommunicationFactory)factory).SendTerminalCommand("TTB" + segmentNumber);
+                var lines = factory.SendTerminalCommand("TTB" + segmentNumber);
                 if (lines != null)
                 {
                     foreach (string rawLine in lines)
@@ -872,7 +870,7 @@ namespace Lorrefen.TravMis.DataLayer
             {
                 // Distances from every matching FLS line are summed, so lines of 500 and 320 give
                 // 820 flown miles.
-                var lines = ((CommunicationFactory)factory).SendTerminalCommand("FLS" + segmentNumber);
+                var lines = factory.SendTerminalCommand("FLS" + segmentNumber);
                 if (lines != null)
                 {
                     foreach (string rawLine in lines)

@@ -77,7 +77,7 @@ namespace Lorrefen.TravMis.DataLayer
                 // The first three characters are set apart with a hyphen, e.g. "0571234567890"
                 // becomes "057-1234567890".
                 string ticketNum2 = num.Substring(0, 3) + "-" + num.Substring(3);
-                map[((Segment)ssr.Segment).SegmentNumber] = new TkneEntry
+                map[ssr.Segment.SegmentNumber] = new TkneEntry
                 {
                     TicketNumber = ticketNum2,
                     CouponNumber = couponNum
@@ -101,7 +101,7 @@ namespace Lorrefen.TravMis.DataLayer
             var excludedCodes = new HashSet<string> { "ABAG", "BBAG", "CBAG", "TKNE" };
             foreach (var ssr in prgSsrs)
             {
-                if (ssr.Segment == null || ((Segment)ssr.Segment).SegmentNumber != segmentNumber) continue;
+                if (ssr.Segment == null || ssr.Segment.SegmentNumber != segmentNumber) continue;
                 if (ssr.Passengers == null) continue;
                 if (!ssr.Passengers.Any(p => p.PassengerNumber == passengerNumber)) continue;
                 // A null Code is not in the set, so it passes this check and is written out as "".

@@ -492,15 +492,15 @@ namespace Lorrefen.TravMis.DataLayer
                                 ["operating_flight_name"] = seg.OperatingFlightName ?? "",
                                 ["operated_by"] = seg.OperatedBy != null ? (seg.OperatedBy.Code ?? "") : "",
                                 ["segment_status"] = seg.SegmentStatusCode ?? "",
-                                ["journey_start_datetime"] = ((Travelport.TravelData.Segment)seg).StartDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
-                                ["journey_end_datetime"] = ((Travelport.TravelData.Segment)seg).EndDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                ["journey_start_datetime"] = seg.StartDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                ["journey_end_datetime"] = seg.EndDateTime.ToString("yyyy-MM-ddTHH:mm:ss"),
                                 ["origin"] = BuildLocation(seg.Origin, depTerminal),
                                 ["destination"] = BuildLocation(seg.Destination, arrTerminal),
                                 ["fare_basis"] = fareBasis,
                                 ["baggage"] = baggage,
                                 ["not_valid_before"] = nvb,
                                 ["not_valid_after"] = nva,
-                                ["departure_date"] = ((Travelport.TravelData.Segment)seg).StartDateTime.ToString("yyyy-MM-dd")
+                                ["departure_date"] = seg.StartDateTime.ToString("yyyy-MM-dd")
                             });
                         }
                     }
