@@ -49,7 +49,7 @@ namespace Lorrefen.TravMis.DataLayer
                 var destCode = leg["destination"]?["code"]?.ToString() ?? "";
                 string legCityPair = originCode + destCode;
 
-                var legSvc = svcInfo.Legs.FirstOrDefault(l => l.CityPair.Equals(legCityPair.ToString(), StringComparison.OrdinalIgnoreCase) || l.CityPair.Replace(" ", "").Equals(legCityPair.ToString(), StringComparison.OrdinalIgnoreCase));
+                var legSvc = svcInfo.Legs.FirstOrDefault(l => l.CityPair.Equals(legCityPair, StringComparison.OrdinalIgnoreCase) || l.CityPair.Replace(" ", "").Equals(legCityPair, StringComparison.OrdinalIgnoreCase));
                 if (legSvc != null)
                 {
                     // Meal, description and other-service values overwrite whatever the leg held,
@@ -67,7 +67,7 @@ namespace Lorrefen.TravMis.DataLayer
                         leg["equipment_code"] = legSvc.Equipment;
                 }
 
-                var legCarbon = svcInfo.CarbonEmissions.FirstOrDefault(c => c.CityPair.Equals(legCityPair.ToString(), StringComparison.OrdinalIgnoreCase) || c.CityPair.Replace(" ", "").Equals(legCityPair.ToString(), StringComparison.OrdinalIgnoreCase));
+                var legCarbon = svcInfo.CarbonEmissions.FirstOrDefault(c => c.CityPair.Equals(legCityPair, StringComparison.OrdinalIgnoreCase) || c.CityPair.Replace(" ", "").Equals(legCityPair, StringComparison.OrdinalIgnoreCase));
                 // Both emission figures are always written together once a city pair matches, even
                 // if one of them is empty.
                 if (legCarbon != null)
@@ -92,7 +92,7 @@ namespace Lorrefen.TravMis.DataLayer
                 var destCode = leg["destination"]?["code"]?.ToString() ?? "";
                 string legCityPair = originCode + destCode;
 
-                var legMetric = metrics.LegMetrics.FirstOrDefault(l => l.CityPair.Equals(legCityPair.ToString(), StringComparison.OrdinalIgnoreCase));
+                var legMetric = metrics.LegMetrics.FirstOrDefault(l => l.CityPair.Equals(legCityPair, StringComparison.OrdinalIgnoreCase));
                 if (legMetric != null)
                 {
                     // A zero or negative time is treated as unknown and skipped, so an existing
