@@ -106,10 +106,10 @@ namespace Lorrefen.TravMis.DataLayer
                     indexInSection++;
 
                     string couponNum = SelectInner(node, "CouponNum");
-                    string status = SelectInner(node, "CouponStatus");
-                    string status2 = SelectInner(node, "Status");
+                    string couponStatus = SelectInner(node, "CouponStatus");
+                    string statusCode = SelectInner(node, "Status");
                     string fltNum = SelectInner(node, "FltNum");
-                    string airV2 = SelectInner(node, "AirV");
+                    string couponAirV = SelectInner(node, "AirV");
                     string bic = SelectInner(node, "BIC");
                     string dt = SelectInner(node, "Dt");
                     string startTm = SelectInner(node, "StartTm");
@@ -121,10 +121,10 @@ namespace Lorrefen.TravMis.DataLayer
                     string notAfterDt = SelectInner(node, "NotValidAfterDt");
                     string fic = SelectInner(node, "FIC");
 
-                    int ctInt;
+                    int parsedCouponNum;
                     // A CouponNum that fails to parse becomes the coupon's position within the
                     // section.
-                    int curCouponNum = int.TryParse(couponNum, out ctInt) ? ctInt : indexInSection;
+                    int curCouponNum = int.TryParse(couponNum, out parsedCouponNum) ? parsedCouponNum : indexInSection;
                     // The curCouponNum > 0 guard keeps zero or negative values from opening a
                     // boundary. For CouponNums 1, 2, 3, 4, 1, 2 the fifth coupon drops below 4, so
                     // the count becomes 1 and coupons five and six move to the next ticket.
@@ -136,29 +136,29 @@ namespace Lorrefen.TravMis.DataLayer
                     // Always updated, so each comparison is against the coupon just before it.
                     prevCouponNum = curCouponNum;
 
-                    string ticket2;
+                    string ticketNum;
                     if (firstTkNumValid)
                     {
                         // With FirstTkNum 2245415824029 and one boundary seen, this gives
                         // 2245415824030, prefixed as "AirV-" when the header has a carrier.
-                        long ticket2Num = firstTkNumBase + conjunctionBoundaryCount;
-                        ticket2 = (string.IsNullOrEmpty(airV) ? "" : airV + "-") + ticket2Num.ToString(CultureInfo.InvariantCulture);
+                        long ticketNumValue = firstTkNumBase + conjunctionBoundaryCount;
+                        ticketNum = (string.IsNullOrEmpty(airV) ? "" : airV + "-") + ticketNumValue.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
                         // When FirstTkNum is not all digits, every coupon gets the raw FirstTkNum
                         // and any boundaries counted above have no effect.
-                        ticket2 = (string.IsNullOrEmpty(airV) ? "" : airV + "-") + firstTkNum;
+                        ticketNum = (string.IsNullOrEmpty(airV) ? "" : airV + "-") + firstTkNum;
                     }
 
                     // Update coupon with TKNE unique ticket number if available
-                    AirSegment segForLookup = FindBookingSegmentForCoupon(dt, airV2, startAirp, endAirp);
+                    AirSegment segForLookup = FindBookingSegmentForCoupon(dt, couponAirV, startAirp, endAirp);
                     // A TKNE entry for the matched segment replaces both the computed ticket and
                     // the coupon number, and suppresses the closing conjunction warning.
                     if (segForLookup != null && tkneBySegNum.ContainsKey(segForLookup.SegmentNumber))
                     {
                         TkneEntry tkneEntry = tkneBySegNum[segForLookup.SegmentNumber];
-                        ticket2 = tkneEntry.TicketNumber;
+                        ticketNum = tkneEntry.TicketNumber;
                         curCouponNum = tkneEntry.CouponNumber;
                         tkneMatchedAny = true;
                     }
@@ -167,13 +167,13 @@ namespace Lorrefen.TravMis.DataLayer
                     // unmatched coupons get empty strings, and zero for segment_number.
                     JObject coupon = new JObject();
                     coupon["coupon_number"] = curCouponNum;
-                    coupon["ticket_number"] = ticket2;
+                    coupon["ticket_number"] = ticketNum;
                     // CouponStatus is preferred, and Status is used only when CouponStatus is null
                     // or empty.
-                    coupon["status"] = !string.IsNullOrEmpty(status) ? status : status2;
+                    coupon["status"] = !string.IsNullOrEmpty(couponStatus) ? couponStatus : statusCode;
                     // Zero marks a coupon that could not be tied to a booked segment.
                     coupon["segment_number"] = segForLookup != null ? segForLookup.SegmentNumber : 0;
-                    coupon["carrier_code"] = airV2 ?? "";
+                    coupon["carrier_code"] = couponAirV ?? "";
                     coupon["carrier_name"] = (segForLookup?.Carrier != null) ? (segForLookup.Carrier.Name ?? "") : "";
                     coupon["flight_number"] = fltNum ?? "";
                     coupon["booking_class"] = bic ?? "";
@@ -246,12 +246,12 @@ namespace Lorrefen.TravMis.DataLayer
 
         private Dictionary<int, string> BuildCouponStatusBySegmentAllTickets(GalileoDesktopFactory factory)
         {
-            // Despite its name, this map is keyed by booking segment number, and it merges
-            // statuses from every real passenger's ticket XML.
-            Dictionary<int, string> byCouponNumber = new Dictionary<int, string>();
-            if (factory == null) return byCouponNumber;
+            // This map is keyed by booking segment number, and it merges statuses from every
+            // real passenger's ticket XML.
+            Dictionary<int, string> bySegmentNumber = new Dictionary<int, string>();
+            if (factory == null) return bySegmentNumber;
             // Without passengers there is nothing to read, so an empty map is returned.
-            if (bookingFile.Passengers == null) return byCouponNumber;
+            if (bookingFile.Passengers == null) return bySegmentNumber;
 
             // Compared case-insensitively, so "void" and "VOID" are both treated as superseded.
             HashSet<string> supersededStatuses = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "EXCH", "VOID", "RFND" };
@@ -287,13 +287,13 @@ namespace Lorrefen.TravMis.DataLayer
                             // For example, EXCH from one passenger followed by OK from another
                             // becomes OK, while OK followed by VOID stays OK, and of two ordinary
                             // statuses the first one wins.
-                            if (!byCouponNumber.ContainsKey(segNum))
+                            if (!bySegmentNumber.ContainsKey(segNum))
                             {
-                                byCouponNumber[segNum] = couponStatus;
+                                bySegmentNumber[segNum] = couponStatus;
                             }
-                            else if (supersededStatuses.Contains(byCouponNumber[segNum]) && !supersededStatuses.Contains(couponStatus))
+                            else if (supersededStatuses.Contains(bySegmentNumber[segNum]) && !supersededStatuses.Contains(couponStatus))
                             {
-                                byCouponNumber[segNum] = couponStatus;
+                                bySegmentNumber[segNum] = couponStatus;
                             }
                         }
                     }
@@ -305,19 +305,19 @@ namespace Lorrefen.TravMis.DataLayer
                     AddWarning("couponStatusAll", $"BuildCouponStatusBySegmentAllTickets failed for pax {pax.PassengerNumber}: {ex.Message}", new { paxNo = pax.PassengerNumber }, ex);
                 }
             }
-            return byCouponNumber;
+            return bySegmentNumber;
         }
 
         private Dictionary<int, string> BuildCouponStatusBySegment(string ticketNumber, int passengerNumber, GalileoDesktopFactory factory)
         {
             // Keyed by booking segment number. A null factory returns an empty map without a
             // warning.
-            Dictionary<int, string> byCouponNumber = new Dictionary<int, string>();
-            if (factory == null) return byCouponNumber;
+            Dictionary<int, string> bySegmentNumber = new Dictionary<int, string>();
+            if (factory == null) return bySegmentNumber;
             try
             {
                 XmlDocument doc = GetTicketInfoXml(factory, passengerNumber);
-                if (doc == null) return byCouponNumber;
+                if (doc == null) return bySegmentNumber;
                 string numericPart = TicketNumericPart(ticketNumber);
 
                 // Use section-aware matching to avoid same-prefix collisions (e.g. ...030 vs ...035).
@@ -341,16 +341,16 @@ namespace Lorrefen.TravMis.DataLayer
                         AirSegment seg = FindBookingSegmentForCoupon(dt, airV, startAirp, endAirp);
                         // The first status found for a segment is kept; later coupons that map to
                         // the same segment are ignored.
-                        if (seg != null && !byCouponNumber.ContainsKey(seg.SegmentNumber))
+                        if (seg != null && !bySegmentNumber.ContainsKey(seg.SegmentNumber))
                         {
-                            byCouponNumber[seg.SegmentNumber] = effectiveStatus;
+                            bySegmentNumber[seg.SegmentNumber] = effectiveStatus;
                         }
                     }
                 }
 
                 // The flown-flag fallback runs only when no coupon produced a status, including
                 // when the document has no ticket sections.
-                if (byCouponNumber.Count > 0) return byCouponNumber;
+                if (bySegmentNumber.Count > 0) return bySegmentNumber;
 
                 // Fallback: if per-coupon <AirSegInfo> map is empty, use <PNRBFRetrieve>/<AirSeg> with <FltFlownInd>.
                 XmlNode retrieve = doc.SelectSingleNode("//PNRBFRetrieve");
@@ -373,9 +373,9 @@ namespace Lorrefen.TravMis.DataLayer
                         string flownInd = SelectInner(child, "FltFlownInd");
                         // Only a "Y" flag, in any case, produces an entry, and the synthetic
                         // status "FLOWN" is written; unflown segments stay absent from the map.
-                        if ("Y".Equals(flownInd, StringComparison.OrdinalIgnoreCase) && !byCouponNumber.ContainsKey(segNum))
+                        if ("Y".Equals(flownInd, StringComparison.OrdinalIgnoreCase) && !bySegmentNumber.ContainsKey(segNum))
                         {
-                            byCouponNumber[segNum] = "FLOWN";
+                            bySegmentNumber[segNum] = "FLOWN";
                         }
                     }
                 }
@@ -386,7 +386,7 @@ namespace Lorrefen.TravMis.DataLayer
                 // exception.
                 AddWarning("couponStatusMap", $"BuildCouponStatusBySegment failed for pax {passengerNumber} ticket {ticketNumber}: {ex.Message}", new { paxNo = passengerNumber, ticket = ticketNumber }, ex);
             }
-            return byCouponNumber;
+            return bySegmentNumber;
         }
 
         private string GetTicketIssueDateFromXml(string ticketNumber, int passengerNumber, GalileoDesktopFactory factory)
