@@ -72,7 +72,7 @@ namespace Lorrefen.Frontdesk.DataLayer
                 // Track coupon-number progression so we can detect conjunction
                 // boundaries when TKNE is missing for one of the legs. TKNE always
                 // wins below when present.
-                int prevSegmentNumber = 0;
+                int prevCouponNumber = 0;
                 int deltaCounter = 0;
                 int legIndex = 0;
                 foreach (System.Xml.XmlNode couponNode in targetSection)
@@ -106,12 +106,12 @@ namespace Lorrefen.Frontdesk.DataLayer
                     // is taken as a new ticket boundary. The TKNE branch below
                     // overrides the ticket number if TKNE is available for this
                     // leg, so this is attribution-only when TKNE is missing.
-                    if (couponNumber > 0 && couponNumber < prevSegmentNumber)
+                    if (couponNumber > 0 && couponNumber < prevCouponNumber)
                     {
                         deltaCounter++;
                         conjunctionFallbackUsed = true;
                     }
-                    prevSegmentNumber = couponNumber;
+                    prevCouponNumber = couponNumber;
 
                     // Ticket number per coupon: the section's first ticket number
                     // plus the number of conjunction boundaries seen so far. A TKNE

@@ -82,8 +82,8 @@ namespace Lorrefen.Frontdesk.DataLayer
                         var originObj = leg["origin"];
                         if (originObj != null)
                         {
-                            string existing2 = originObj["terminal"] != null ? originObj["terminal"].ToString() : "";
-                            if (string.IsNullOrEmpty(existing2)) originObj["terminal"] = legMetric.DeptTerminal;
+                            string existingTerminal = originObj["terminal"] != null ? originObj["terminal"].ToString() : "";
+                            if (string.IsNullOrEmpty(existingTerminal)) originObj["terminal"] = legMetric.DeptTerminal;
                         }
                     }
                     if (!string.IsNullOrEmpty(legMetric.DestTerminal))
@@ -91,8 +91,8 @@ namespace Lorrefen.Frontdesk.DataLayer
                         var destObj = leg["destination"];
                         if (destObj != null)
                         {
-                            string existing2 = destObj["terminal"] != null ? destObj["terminal"].ToString() : "";
-                            if (string.IsNullOrEmpty(existing2)) destObj["terminal"] = legMetric.DestTerminal;
+                            string existingTerminal = destObj["terminal"] != null ? destObj["terminal"].ToString() : "";
+                            if (string.IsNullOrEmpty(existingTerminal)) destObj["terminal"] = legMetric.DestTerminal;
                         }
                     }
                 }

@@ -107,9 +107,9 @@ namespace Lorrefen.Frontdesk.DataLayer
                 int counter;
                 if (!int.TryParse(counterStr, NumberStyles.None, CultureInfo.InvariantCulture, out counter)) continue;
 
-                string standard = digits.Substring(0, 3);
-                string coupon = digits.Substring(3);
-                string ticketNumber = standard + "-" + coupon;
+                string airlinePrefix = digits.Substring(0, 3);
+                string serialNumber = digits.Substring(3);
+                string ticketNumber = airlinePrefix + "-" + serialNumber;
 
                 map[ssr.Segment.SegmentNumber] = new TkneEntry { TicketNumber = ticketNumber, CouponNumber = counter };
             }
@@ -169,10 +169,10 @@ namespace Lorrefen.Frontdesk.DataLayer
 
             // Pattern to match DOCS text with passenger number and surname/firstname (e.g., P/...-1SURNAME/FIRSTNAME-...)
             string nameKey = passengerNumber + lastName + "/" + firstName;
-            string dosxPattern = "^P\\/.*-" + Regex.Escape(nameKey);
-            Regex dosxRegex = null;
+            string docsPattern = "^P\\/.*-" + Regex.Escape(nameKey);
+            Regex docsRegex = null;
             if (!string.IsNullOrEmpty(lastName) || !string.IsNullOrEmpty(firstName))
-                dosxRegex = new Regex(dosxPattern);
+                docsRegex = new Regex(docsPattern);
 
             HashSet<string> addedSsrs = new HashSet<string>();
 
@@ -184,7 +184,7 @@ namespace Lorrefen.Frontdesk.DataLayer
                 string ssrText = ssr.Text ?? "";
 
                 // Check if SSR text matches passenger number and name
-                if (dosxRegex != null && !dosxRegex.IsMatch(ssrText)) continue;
+                if (docsRegex != null && !docsRegex.IsMatch(ssrText)) continue;
 
                 // Avoid duplicates (multiple passengers may have same SSR)
                 if (!addedSsrs.Add(ssrText)) continue;

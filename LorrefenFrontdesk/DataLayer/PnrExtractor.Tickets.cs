@@ -534,9 +534,9 @@ namespace Lorrefen.Frontdesk.DataLayer
                 // Substring match tolerates the check digit (Galileo's eTicket number is
                 // the base coupon number without its trailing coupon/check digit).
                 string norm = NormaliseTicketNumber(ap.TicketNumber);
-                bool fcTicket = !string.IsNullOrEmpty(norm) && !string.IsNullOrEmpty(normTicket) && normTicket.Contains(norm);
-                if (fcTicket && ap.HasBeenTicketed && best == null) best = ff;
-                if (fcTicket && linked == null) linked = ff;
+                bool ticketMatches = !string.IsNullOrEmpty(norm) && !string.IsNullOrEmpty(normTicket) && normTicket.Contains(norm);
+                if (ticketMatches && ap.HasBeenTicketed && best == null) best = ff;
+                if (ticketMatches && linked == null) linked = ff;
             }
 
             return best ?? linked ?? (containerFares.Count == 1 ? containerFares[0] : null);

@@ -76,10 +76,10 @@ namespace Lorrefen.TravMis.DataLayer
                 if (!int.TryParse(couponStr, NumberStyles.None, CultureInfo.InvariantCulture, out int couponNum)) continue;
                 // The first three characters are set apart with a hyphen, e.g. "0571234567890"
                 // becomes "057-1234567890".
-                string ticketNum2 = num.Substring(0, 3) + "-" + num.Substring(3);
+                string ticketNumber = num.Substring(0, 3) + "-" + num.Substring(3);
                 map[ssr.Segment.SegmentNumber] = new TkneEntry
                 {
-                    TicketNumber = ticketNum2,
+                    TicketNumber = ticketNumber,
                     CouponNumber = couponNum
                 };
             }

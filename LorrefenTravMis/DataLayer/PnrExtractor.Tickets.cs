@@ -82,14 +82,14 @@ namespace Lorrefen.TravMis.DataLayer
                         // The seen set is shared by all passengers, so a ticket named for a later
                         // passenger as well is built only once.
                         seen.Add(tk);
-                        XmlNode fn = section[0];
+                        XmlNode header = section[0];
                         var jt = new JObject();
                         jt["ticket_number"] = ticketNumber;
                         jt["passenger_number"] = person.PassengerNumber;
                         // Takes the first three characters as the carrier code, e.g.
                         // "125-1234567890" gives "125".
                         jt["airline_code"] = ticketNumber.Length >= 3 ? ticketNumber.Substring(0, 3) : "";
-                        string idt = SelectInner(fn, "VndIssueDt");
+                        string idt = SelectInner(header, "VndIssueDt");
                         // An eight-character value is split 4-2-2 into a dashed date. Any other
                         // length gives an empty string.
                         jt["issue_date"] = idt.Length == 8 ? (idt.Substring(0, 4) + "-" + idt.Substring(4, 2) + "-" + idt.Substring(6, 2)) : "";
@@ -160,9 +160,9 @@ namespace Lorrefen.TravMis.DataLayer
                             status = ExchangedOriginalStatus(section, exchangedAway);
                         if (status == null)
                             continue;
-                        XmlNode fn = section[0];
-                        string airV = SelectInner(fn, "AirV");
-                        string firstTk = SelectInner(fn, "FirstTkNum");
+                        XmlNode header = section[0];
+                        string airV = SelectInner(header, "AirV");
+                        string firstTk = SelectInner(header, "FirstTkNum");
                         if (string.IsNullOrEmpty(firstTk))
                             continue;
                         string tickNorm = NormaliseTicketNumber(airV + firstTk);
@@ -180,7 +180,7 @@ namespace Lorrefen.TravMis.DataLayer
                         jt["airline_code"] = airV;
                         jt["status"] = status;
                         jt["coupon_status"] = status;
-                        string issueDt = SelectInner(fn, "VndIssueDt");
+                        string issueDt = SelectInner(header, "VndIssueDt");
                         // Unlike the other pass, issue_date is left absent rather than empty when
                         // the value is not eight characters long.
                         if (issueDt.Length == 8)
@@ -259,9 +259,9 @@ namespace Lorrefen.TravMis.DataLayer
         {
             if (section == null || section.Count == 0)
                 return null;
-            XmlNode fn = section[0];
+            XmlNode header = section[0];
             // Compared on digits only, the same form used when the originals were collected.
-            string tickNorm = NormaliseTicketNumber(SelectInner(fn, "AirV") + SelectInner(fn, "FirstTkNum"));
+            string tickNorm = NormaliseTicketNumber(SelectInner(header, "AirV") + SelectInner(header, "FirstTkNum"));
             if (!string.IsNullOrEmpty(tickNorm) && exchangedAway != null && exchangedAway.Contains(tickNorm))
                 return "EXCH";
             string common = null;
