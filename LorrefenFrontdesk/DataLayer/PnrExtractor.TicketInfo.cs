@@ -144,8 +144,8 @@ namespace Lorrefen.Frontdesk.DataLayer
                             {
                                 etickenSeenInResponse++;
                                 // Dedupe ticket sections by airline + first ticket number.
-                                string andCheck = NormaliseTicketNumber(SelectInner(child, "AirV") + SelectInner(child, "FirstTkNum"));
-                                keepThisPortion = andCheck.Length == 0 || seenTickets.Add(andCheck);
+                                string dedupeKey = NormaliseTicketNumber(SelectInner(child, "AirV") + SelectInner(child, "FirstTkNum"));
+                                keepThisPortion = dedupeKey.Length == 0 || seenTickets.Add(dedupeKey);
                                 if (!keepThisPortion)
                                 {
                                     continue;
@@ -318,13 +318,13 @@ namespace Lorrefen.Frontdesk.DataLayer
 
             try
             {
-                Collection<int> passengerNumbers = new Collection<int>();
+                Collection<int> filedFareNumbers = new Collection<int>();
                 foreach (AirFiledFareQuote q in bookingFile.FiledFares)
                 {
-                    passengerNumbers.Add(q.Number);
+                    filedFareNumbers.Add(q.Number);
                 }
 
-                enrichedBookingFile = factory.RetrieveCurrentBookingFile(passengerNumbers);
+                enrichedBookingFile = factory.RetrieveCurrentBookingFile(filedFareNumbers);
             }
             catch (Exception ex)
             {
@@ -474,9 +474,9 @@ namespace Lorrefen.Frontdesk.DataLayer
 
                 foreach (List<XmlNode> section in GroupTicketSections(ticketInfo))
                 {
-                    XmlNode firstTkNum = section[0];
-                    string ticketNumber  = SelectInner(firstTkNum, "FirstTkNum");
-                    string responseCarrier = SelectInner(firstTkNum, "AirV");
+                    XmlNode header = section[0];
+                    string ticketNumber  = SelectInner(header, "FirstTkNum");
+                    string responseCarrier = SelectInner(header, "AirV");
                     if (string.IsNullOrEmpty(ticketNumber))
                     {
                         continue;
@@ -549,10 +549,10 @@ namespace Lorrefen.Frontdesk.DataLayer
                     return;
                 }
 
-                XmlNode firstTkNumNode = match[0];
-                string firstTkNum = SelectInner(firstTkNumNode, "FirstTkNum");
-                string lastTkNum  = SelectInner(firstTkNumNode, "LastTkNum");
-                string airV       = SelectInner(firstTkNumNode, "AirV");
+                XmlNode header = match[0];
+                string firstTkNum = SelectInner(header, "FirstTkNum");
+                string lastTkNum  = SelectInner(header, "LastTkNum");
+                string airV       = SelectInner(header, "AirV");
 
                 if (string.IsNullOrEmpty(lastTkNum) || string.IsNullOrEmpty(firstTkNum))
                 {

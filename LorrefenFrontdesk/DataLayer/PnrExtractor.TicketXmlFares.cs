@@ -190,10 +190,10 @@ namespace Lorrefen.Frontdesk.DataLayer
                 // ---- Form of payment via OtherFOP type=1 (Credit) / type=2 (Cash) ----
                 if (string.IsNullOrEmpty((string)ticket["form_of_payment"]))
                 {
-                    XmlNode oh = FindSiblingInSection(section, "OtherFOP");
-                    if (oh != null)
+                    XmlNode otherFop = FindSiblingInSection(section, "OtherFOP");
+                    if (otherFop != null)
                     {
-                        string fopType = SelectInner(oh, "Type");
+                        string fopType = SelectInner(otherFop, "Type");
                         if (fopType == "1") ticket["form_of_payment"] = "Credit";
                         else if (fopType == "2") ticket["form_of_payment"] = "Cash";
                     }
@@ -312,8 +312,8 @@ namespace Lorrefen.Frontdesk.DataLayer
             if (string.IsNullOrEmpty(fullDigits)) return null;
             foreach (List<XmlNode> sec in GroupTicketSections(doc))
             {
-                XmlNode segIdx1 = sec[0];
-                string secDigits = NormaliseTicketNumber(SelectInner(segIdx1, "AirV") + SelectInner(segIdx1, "FirstTkNum"));
+                XmlNode header = sec[0];
+                string secDigits = NormaliseTicketNumber(SelectInner(header, "AirV") + SelectInner(header, "FirstTkNum"));
                 if (fullDigits.Equals(secDigits, StringComparison.Ordinal)) return sec;
             }
             return null;
