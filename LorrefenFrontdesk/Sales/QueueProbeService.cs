@@ -136,7 +136,7 @@ namespace Lorrefen.Frontdesk.Sales
         // ── Modes ────────────────────────────────────────────────────────────
 
         /// <summary>
-        /// Q1: is ListQueues(pcc) per-PCC? Huge live volume — logged, not shown.
+        /// Is ListQueues(pcc) per-PCC? Huge live volume — logged, not shown.
         /// </summary>
         private string ProbeListQueues(GalileoDesktopFactory factory, string pcc)
         {
@@ -286,7 +286,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// Q3 — does the paging overload of SendTerminalCommand follow the more
+        /// Does the paging overload of SendTerminalCommand follow the more
         /// indicator for us? Display-only, so it is safe to aim at anything.
         /// </summary>
         private string ProbePaged(GalileoDesktopFactory factory, string rest)
@@ -321,7 +321,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// Q3 — a hand-rolled MD loop: send the command, then a bare MD while the last
+        /// A hand-rolled MD loop: send the command, then a bare MD while the last
         /// line is the more indicator, up to a page cap. Display-only, so aim wherever.
         /// </summary>
         private string ProbeMdLoop(GalileoDesktopFactory factory, string rest)
@@ -395,7 +395,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// Q6 — which session members this DLL build exposes, the work areas of the
+        /// Which session members this DLL build exposes, the work areas of the
         /// current session, and (only when asked with BEGIN) what BeginSession returns.
         /// </summary>
         private string ProbeSession(GalileoDesktopFactory factory, string rest)
@@ -458,7 +458,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// Q10 — booking-level agent attribution.
+        /// Booking-level agent attribution.
         ///
         ///   R1  the open BookingFile — every attribution-shaped member it exposes
         ///   R2  the *HTE history display, logged whole

@@ -16,17 +16,17 @@ namespace Lorrefen.Frontdesk.Sales
     {
         private const string FareShopPath = "/api/v1/plugin/fare-shop-options";
         private const string BookOptionPath = "/api/v1/plugin/book-option";
-        // HQ4.5 — the plugin-managed-PNR sync endpoint. POST /api/v1/plugin/pnr-sync.
+        // The plugin-managed-PNR sync endpoint. POST /api/v1/plugin/pnr-sync.
         private const string PnrSyncPath = "/api/v1/plugin/pnr-sync";
-        // HQ4.5a — the option-context lookup prefix. GET /api/v1/plugin/quote-option/{id}.
+        // The option-context lookup prefix. GET /api/v1/plugin/quote-option/{id}.
         private const string QuoteOptionPath = "/api/v1/plugin/quote-option/";
 
-        // HQ5 — the queue-awareness sweep endpoints.
+        // The queue-awareness sweep endpoints.
         private const string QueueConfigPath = "/api/v1/plugin/queue-config";
         private const string QueueEventsPath = "/api/v1/plugin/queue-events";
-        // HQ6 — the Sales Report endpoint. POST /api/v1/plugin/sales-report.
+        // The Sales Report endpoint. POST /api/v1/plugin/sales-report.
         private const string SalesReportPath = "/api/v1/plugin/sales-report";
-        // HQ7 — the LD-QUEUE reconcile endpoints.
+        // The LD-QUEUE reconcile endpoints.
         private const string LdSnapshotPath = "/api/v1/plugin/ld-snapshot";
         private const string LdAttributionPath = "/api/v1/plugin/ld-attribution";
         public String LastErrorMessage = String.Empty;
@@ -172,7 +172,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// HQ4.12 — attach the plugin-side fare breakdown (ticketing type + repriced base /
+        /// Attach the plugin-side fare breakdown (ticketing type + repriced base /
         /// taxes / currency) to a book-option body. Fields are omitted entirely when there is
         /// no value for them.
         /// </summary>
@@ -186,7 +186,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// HQ4.5 — the entity_id overload (no booking_id). A positive entity_id is sent with the
+        /// The entity_id overload (no booking_id). A positive entity_id is sent with the
         /// book request; otherwise it is omitted.
         /// </summary>
         public BookResult BookOption(Int32 optionId, Double? repricedTotal, String recordLocator,
@@ -196,7 +196,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// HQ4.5 — the booking_id overload: the saved booking for this PNR (an earlier Book+Issue).
+        /// The booking_id overload: the saved booking for this PNR (an earlier Book+Issue).
         /// Null / non-positive booking_id is omitted, which means create new.
         /// </summary>
         public BookResult BookOption(Int32 optionId, Double? repricedTotal, String recordLocator,
@@ -224,7 +224,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// HQ4.3b — the "price only" half of book-option: POST book-option WITHOUT booking_data
+        /// The "price only" half of book-option: POST book-option WITHOUT booking_data
         /// and with reprice_only=true, reading back the reprice status. A reprice block comes
         /// back as Success=false/RepriceBlocked.
         /// </summary>
@@ -245,7 +245,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// HQ4.5 — POST the quote-less PNR view to /api/v1/plugin/pnr-sync and return the raw JSON
+        /// POST the quote-less PNR view to /api/v1/plugin/pnr-sync and return the raw JSON
         /// response. The payload is copied and a positive booking_id is added; null (or
         /// non-positive) booking_id is left out, which means create-new.
         /// </summary>
@@ -257,7 +257,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// HQ4.5a — GET the option-context endpoint and return its data object, or null on
+        /// GET the option-context endpoint and return its data object, or null on
         /// failure (non-positive id, no response, no data object).
         /// </summary>
         public JObject GetQuoteOptionContext(Int32 optionId)
@@ -336,7 +336,7 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         /// <summary>
-        /// HQ4.4 — the org's allowed sale currencies, read from the sweep-status currencies
+        /// The org's allowed sale currencies, read from the sweep-status currencies
         /// field (three-letter codes, upper-cased, without duplicates). Empty list on any failure.
         /// </summary>
         public List<String> GetOrgSaleCurrencies()
@@ -362,10 +362,10 @@ namespace Lorrefen.Frontdesk.Sales
         }
 
         // ------------------------------------------------------------------
-        // HQ5 — queue-awareness sweep endpoints.
+        // Queue-awareness sweep endpoints.
         // ------------------------------------------------------------------
 
-        /// <summary>HQ5 — GET queue-config. Returns null on failure (LastErrorMessage set).</summary>
+        /// <summary>GET queue-config. Returns null on failure (LastErrorMessage set).</summary>
         public QueueConfig GetQueueConfig(String pcc, String workstation, String trigger)
         {
             String path = QueueConfigPath
@@ -392,7 +392,7 @@ namespace Lorrefen.Frontdesk.Sales
             {
                 cfg.SweepIntervalMinutes = data["sweep_interval_minutes"].Value<Int32>();
             }
-            // HQ7 — sweep_mode / LD window / scratch queue for the mode-driven trigger.
+            // sweep_mode / LD window / scratch queue for the mode-driven trigger.
             if (data["sweep_mode"] != null)
             {
                 String sweepMode = (data["sweep_mode"].ToString() ?? String.Empty).Trim();
@@ -424,7 +424,7 @@ namespace Lorrefen.Frontdesk.Sales
             return cfg;
         }
 
-        /// <summary>HQ5 — POST queue-events. Ok=false on failure.</summary>
+        /// <summary>POST queue-events. Ok=false on failure.</summary>
         public SweepPostResult PostQueueEvents(JObject body)
         {
             SweepPostResult result = new SweepPostResult();
@@ -453,7 +453,7 @@ namespace Lorrefen.Frontdesk.Sales
             return result;
         }
 
-        // HQ6 — POST /api/v1/plugin/sales-report. The body is the full event set computed
+        // POST /api/v1/plugin/sales-report. The body is the full event set computed
         // plugin-side; Ok=false on failure.
         public SalesReportResult PostSalesReport(JObject body)
         {
