@@ -61,7 +61,7 @@ namespace Lorrefen.Frontdesk.Sales
             AirfareQuote quote;
             try
             {
-                quote = ((GalileoFactory)factory).GetFareQuoteBasedOnItinerary(asc, segs, default(ClassOfService));
+                quote = factory.GetFareQuoteBasedOnItinerary(asc, segs, default(ClassOfService));
             }
             catch (Exception ex)
             {

@@ -116,7 +116,7 @@ namespace Lorrefen.Frontdesk.Sales
         {
             try
             {
-                var si = ((CommunicationFactory)factory).GetSessionInformation();
+                var si = factory.GetSessionInformation();
                 if (si == null) return "no-session-info";
                 object active = Prop(si, "ActiveArea");
                 string pcc = Str(Prop(factory, "Pcc"));
@@ -277,7 +277,7 @@ namespace Lorrefen.Frontdesk.Sales
                     + string.Join(",", DisplayOnlyPrefixes) + "; no -Q)";
 
             ReadOnlyCollection<string> lines =
-                ((CommunicationFactory)factory).SendTerminalCommand(cmd);
+                factory.SendTerminalCommand(cmd);
 
             int n = lines == null ? 0 : lines.Count;
             string last = n > 0 ? lines[n - 1] : string.Empty;
@@ -350,7 +350,7 @@ namespace Lorrefen.Frontdesk.Sales
             {
                 pages++;
                 ReadOnlyCollection<string> result =
-                    ((CommunicationFactory)factory).SendTerminalCommand(cmd);
+                    factory.SendTerminalCommand(cmd);
 
                 var page = new List<string>();
                 if (result != null)
@@ -421,7 +421,7 @@ namespace Lorrefen.Frontdesk.Sales
             string activeName = string.Empty;
             try
             {
-                var si = ((CommunicationFactory)factory).GetSessionInformation();
+                var si = factory.GetSessionInformation();
                 if (si != null)
                 {
                     activeName = Str(Prop(Prop(si, "ActiveArea"), "Name"));
@@ -512,7 +512,7 @@ namespace Lorrefen.Frontdesk.Sales
             try
             {
                 ReadOnlyCollection<string> lines =
-                    ((CommunicationFactory)factory).SendTerminalCommand("*HTE");
+                    factory.SendTerminalCommand("*HTE");
                 if (lines != null)
                     foreach (string l in lines)
                         hte.Add(l);
@@ -567,7 +567,7 @@ namespace Lorrefen.Frontdesk.Sales
             long e2Ms;
             string e2 = RunOffThread(() =>
             {
-                var r = ((CommunicationFactory)factory).ListQueues();
+                var r = factory.ListQueues();
                 queueCount = r == null || r.Items == null ? -1 : r.Items.Count;
             }, 30000, out e2Ex, out e2Ms);
 
@@ -582,7 +582,7 @@ namespace Lorrefen.Frontdesk.Sales
                 e3 = RunOffThread(() =>
                 {
                     bool more;
-                    var q = ((CommunicationFactory)factory)
+                    var q = factory
                         .ListBookingFilesOnQueue(queue, out more, false);
                     e3Rows = q == null ? -1 : q.Count;
                 }, 30000, out e3Ex, out e3Ms);
@@ -697,7 +697,7 @@ namespace Lorrefen.Frontdesk.Sales
             try
             {
                 IXPathNavigable response =
-                    ((CommunicationFactory)factory).SendNativeXmlRequest(rq);
+                    factory.SendNativeXmlRequest(rq);
                 if (response == null)
                 {
                     DiagnosticLog.Warn("QProbe.XML",
@@ -771,7 +771,7 @@ namespace Lorrefen.Frontdesk.Sales
                     var rq = new XmlDocument();
                     rq.LoadXml(request);
                     IXPathNavigable zr =
-                        ((CommunicationFactory)factory).SendNativeXmlRequest(rq);
+                        factory.SendNativeXmlRequest(rq);
                     if (zr == null)
                         failure = "NULL response";
                     else
@@ -1004,7 +1004,7 @@ namespace Lorrefen.Frontdesk.Sales
         /// </summary>
         private string ProbeAreas(GalileoDesktopFactory factory)
         {
-            var si = ((CommunicationFactory)factory).GetSessionInformation();
+            var si = factory.GetSessionInformation();
             if (si == null) return "no session information";
 
             string active = Str(Prop(Prop(si, "ActiveArea"), "Name"));
@@ -1055,7 +1055,7 @@ namespace Lorrefen.Frontdesk.Sales
         /// </summary>
         private string ProbeHop(GalileoDesktopFactory factory, string rest)
         {
-            SessionInformation si = ((CommunicationFactory)factory).GetSessionInformation();
+            SessionInformation si = factory.GetSessionInformation();
             string here = Str(Prop(Prop(si, "ActiveArea"), "Name"));
             if (here.Length == 0)
                 return "could not read the current work area — refusing to hop blind";
@@ -1076,7 +1076,7 @@ namespace Lorrefen.Frontdesk.Sales
             if (err != null)
                 return LogAbsent("HOP", err);
 
-            string reported = Str(Prop(Prop(((CommunicationFactory)factory)
+            string reported = Str(Prop(Prop(factory
                                 .GetSessionInformation(), "ActiveArea"), "Name"));
 
             // Put it back, and prove it got there.
@@ -1091,7 +1091,7 @@ namespace Lorrefen.Frontdesk.Sales
             }
             catch (Exception ex) { backErr = ex.Message; backMs = -1; }
 
-            string confirmed = Str(Prop(Prop(((CommunicationFactory)factory)
+            string confirmed = Str(Prop(Prop(factory
                                      .GetSessionInformation(), "ActiveArea"), "Name"));
             DiagnosticLog.Info("QProbe.HOP", new
             {
@@ -1147,7 +1147,7 @@ namespace Lorrefen.Frontdesk.Sales
             string cmd = "LD/" + criteria + "-Q/" + ScratchQueue;
             var sw = Stopwatch.StartNew();
             ReadOnlyCollection<string> lines =
-                ((CommunicationFactory)factory).SendTerminalCommand(cmd);
+                factory.SendTerminalCommand(cmd);
             sw.Stop();
 
             int n = lines == null ? 0 : lines.Count;

@@ -316,7 +316,7 @@ namespace Lorrefen.Frontdesk.Sales
                     DormantSkipped = skippedDormant,
                     BudgetSkipped = budgetSkipped,
                     Yielded = yielded,
-                    ElapsedMs = (long)sw.ElapsedMilliseconds,
+                    ElapsedMs = sw.ElapsedMilliseconds,
                     Posted = events.Ok,
                     Error = events.ErrorMessage,
                     Report = events.Summary

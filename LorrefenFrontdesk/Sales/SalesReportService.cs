@@ -78,7 +78,7 @@ namespace Lorrefen.Frontdesk.Sales
             string cmd = command;
             for (int page = 0; page < PageCap; page++)
             {
-                ReadOnlyCollection<string> result = ((CommunicationFactory)factory).SendTerminalCommand(cmd);
+                ReadOnlyCollection<string> result = factory.SendTerminalCommand(cmd);
                 if (result == null || result.Count == 0) break;
                 bool more = result[result.Count - 1].Trim() == MoreIndicator;
                 for (int i = 0; i < result.Count - (more ? 1 : 0); i++) all.Add(result[i]);
