@@ -62,7 +62,7 @@ namespace Lorrefen.Frontdesk.Sales
             paxObj["adults"] = pax.Adults; paxObj["children"] = pax.Children; paxObj["infants"] = pax.Infants;
             seed["pax_mix"] = paxObj;
 
-            JArray pax2 = new JArray();
+            JArray passengers = new JArray();
             if (cap.Passengers != null)
             {
                 int n = 0;
@@ -78,10 +78,10 @@ namespace Lorrefen.Frontdesk.Sales
                     if (!string.IsNullOrEmpty(pr.LastName)) p["last_name"] = pr.LastName;
                     if (!string.IsNullOrEmpty(pr.Email)) p["email"] = pr.Email;
                     if (!string.IsNullOrEmpty(pr.Phone)) p["phone"] = pr.Phone;
-                    pax2.Add(p);
+                    passengers.Add(p);
                 }
             }
-            seed["passengers"] = pax2;
+            seed["passengers"] = passengers;
 
             // Filed fare (suggested baseline): total = base + taxes
             OptionMoney m = cap.SuggestedMoney ?? new OptionMoney();
