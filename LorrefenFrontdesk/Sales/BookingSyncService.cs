@@ -331,13 +331,13 @@ namespace Lorrefen.Frontdesk.Sales
                 bool baseMismatchesTotal = Math.Abs(baseFare + taxSum - totalAmount) > 0.01;
                 if (hasSeparateBase || baseMismatchesTotal)
                 {
-                    double varQuote = equivFare > 0 ? equivFare : totalAmount - taxSum;
-                    o["equiv_fare_amount"] = varQuote;
+                    double equivAmount = equivFare > 0 ? equivFare : totalAmount - taxSum;
+                    o["equiv_fare_amount"] = equivAmount;
                     if (!string.IsNullOrEmpty(equivCurr)) o["equiv_fare_currency"] = equivCurr;
                     double rate = 0;
                     if (!string.IsNullOrEmpty(baseCurr) && !string.IsNullOrEmpty(equivCurr))
                         rate = GetExchangeRate(baseCurr, equivCurr);
-                    if (rate <= 0 && baseFare > 0 && varQuote > 0) rate = varQuote / baseFare;
+                    if (rate <= 0 && baseFare > 0 && equivAmount > 0) rate = equivAmount / baseFare;
                     if (rate > 0) o["exchange_rate"] = Math.Round(rate, 6);
                 }
                 else
@@ -467,9 +467,9 @@ namespace Lorrefen.Frontdesk.Sales
                 // are still VOID/RFND. Sync only when there are terminal-status
                 // tickets; otherwise nothing to file.
                 bool hasTerminal = false;
-                JArray clsTk = body["tickets"] as JArray;
-                if (clsTk != null)
-                    foreach (JToken tkn in clsTk)
+                JArray tickets = body["tickets"] as JArray;
+                if (tickets != null)
+                    foreach (JToken tkn in tickets)
                     {
                         JObject tj = tkn as JObject;
                         string st = tj != null ? Str(tj["status"]) : "";
