@@ -217,13 +217,13 @@ namespace Lorrefen.Frontdesk.Sales
             var sigOut = new[] { typeof(int), typeof(bool).MakeByRefType(), typeof(bool) };
             int total = 0, errors = 0, pages = 0;
             bool more = false;
-            bool newest = false;
+            bool pressNext = false;
             var rows = new List<object>();
 
             do
             {
                 pages++;
-                var args = new object[] { queue, false, newest };
+                var args = new object[] { queue, false, pressNext };
                 string err;
                 var resp = Call(factory, "ListBookingFilesOnQueue", sigOut, args, out err)
                            as IEnumerable;
@@ -232,11 +232,11 @@ namespace Lorrefen.Frontdesk.Sales
 
                 more = args[1] is bool && (bool)args[1];
 
-                int page = 0;
+                int pageRows = 0;
                 if (resp != null)
                     foreach (object bf in resp)
                     {
-                        page++;
+                        pageRows++;
                         total++;
                         string cellError = Str(Prop(bf, "ErrorMessage"));
                         if (cellError.Length > 0) errors++;
@@ -251,10 +251,10 @@ namespace Lorrefen.Frontdesk.Sales
                     }
 
                 DiagnosticLog.Info("QProbe.LBF.page",
-                    new { Queue = queue, Page = pages, Rows = page, MoreFlag = more });
+                    new { Queue = queue, Page = pages, Rows = pageRows, MoreFlag = more });
 
                 // The first page passes false; every later page passes true.
-                newest = true;
+                pressNext = true;
             }
             while (more && pages < cap);
 
@@ -770,12 +770,12 @@ namespace Lorrefen.Frontdesk.Sales
                 {
                     var rq = new XmlDocument();
                     rq.LoadXml(request);
-                    IXPathNavigable zr =
+                    IXPathNavigable response =
                         factory.SendNativeXmlRequest(rq);
-                    if (zr == null)
+                    if (response == null)
                         failure = "NULL response";
                     else
-                        outerXml = zr.CreateNavigator().OuterXml;
+                        outerXml = response.CreateNavigator().OuterXml;
                 }
                 catch (Exception ex)
                 {
