@@ -72,12 +72,6 @@ namespace Lorrefen.Frontdesk.Sales
             if (windowStart.Length == 0 || windowEnd.Length == 0) return LdOutcome.Skip("server did not supply an LD window");
             int queue = config.ScratchQueue;
 
-            var diag = new JObject();
-            diag["pcc"] = pcc;
-            diag["scratch_queue"] = queue;
-            diag["window_start"] = windowStart;
-            diag["window_end"] = windowEnd;
-
             // ---- 1. pre-clear ---------------------------------------------------------
             ClearResult pre = ClearScratchQueue(factory, queue, "pre");
             if (pre.Failed) return LdOutcome.Skip("pre-clear failed — " + pre.Error);
@@ -320,7 +314,6 @@ namespace Lorrefen.Frontdesk.Sales
             bool moved = false;
             var items = new List<JObject>();
             var skipped = new List<string>();
-            int attributed;
             try
             {
                 if (spareArea.Length > 0)
@@ -383,7 +376,7 @@ namespace Lorrefen.Frontdesk.Sales
                     if (aerr2 != null) DiagnosticLog.Error("LdReconcile.attribute", new Exception("could not restore work area " + priorArea + " — " + aerr2), null);
                 }
             }
-            attributed = 0;
+            int attributed = 0;
             if (items.Count > 0)
             {
                 LdAttributionResult ar = new SalesApiClient().PostLdAttribution(pcc, items);
