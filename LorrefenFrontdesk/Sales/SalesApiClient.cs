@@ -115,9 +115,9 @@ namespace Lorrefen.Frontdesk.Sales
             JToken attrTokens = data["attribute_locators"];
             if (attrTokens != null && attrTokens.Type == JTokenType.Array)
             {
-                foreach (JToken token2 in (JArray)attrTokens)
+                foreach (JToken token in (JArray)attrTokens)
                 {
-                    String locator = StringOrEmpty(token2);
+                    String locator = StringOrEmpty(token);
                     if (locator.Length > 0) result.AttributeLocators.Add(locator);
                 }
             }
